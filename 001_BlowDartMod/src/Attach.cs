@@ -1,5 +1,6 @@
 using UnityEngine;
-using ZenroLix;
+using S2_AR.WoodKit;
+using ElleFen = S2_AR.ElleFen;
 using ItemDefinition = Il2CppScheduleOne.ItemFramework.ItemDefinition;
 
 namespace BlowDartMod

@@ -1,6 +1,6 @@
 using UnityEngine;
-using ElleFen;
-using ZenroLix;
+using S2_AR.ElleFen;
+using S2_AR.WoodKit;
 
 namespace BlowDartMod
 {

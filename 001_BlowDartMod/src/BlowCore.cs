@@ -6,8 +6,10 @@ using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Product;
 using MelonLoader;
 using UnityEngine;
-using PrivonorCommon;
-using WoodKit;
+using S2_AR.ElleFen;
+using S2_AR.WoodKit;
+
+[assembly: MelonInfo(typeof(BlowDartMod.BlowCore), "Blow Dart", "1.0.0", "EldeLio")]
 
 namespace BlowDartMod
 {

@@ -3,7 +3,8 @@ using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.AI;
-using FybCommon;
+using S2_AR.ElleFen;
+using WoodKit = S2_AR.WoodKit;
 
 namespace BlowDartMod
 {

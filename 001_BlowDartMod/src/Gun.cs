@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
-using ElleFen;
+using S2_AR.ElleFen;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Product;
 using MelonLoader;
 using UnityEngine;
-using ZenroLix;
+using S2_AR.WoodKit;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 

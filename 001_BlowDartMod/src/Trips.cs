@@ -8,7 +8,7 @@ using Il2CppScheduleOne.VoiceOver;
 using Il2CppScheduleOne.Vision;
 using Il2CppScheduleOne.Police;
 using Il2CppScheduleOne.Product;
-using ZenroLix;
+using S2_AR.WoodKit;
 
 namespace BlowDartMod;
 

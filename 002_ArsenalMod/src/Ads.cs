@@ -8,7 +8,7 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.PlayerScripts;
 using S2_AR.ElleFen;
-using S2_AR.ZenroLix;
+using S2_AR.WoodKit;
 using UnityEngine;
 
 /// <summary>

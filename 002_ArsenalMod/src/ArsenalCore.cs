@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using S2_AR.PrivonorCommon;
+using S2_AR.ElleFen;
 using S2_AR.WoodKit;
 using MelonLoader;
 using UnityEngine;
@@ -23,6 +23,8 @@ using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Items;
 using Il2CppSteamworks;
+
+[assembly: MelonInfo(typeof(ArsenalMod.ArsenalCore), "Arsenal", "1.0.0", "EldeLio")]
 
 namespace ArsenalMod
 {
@@ -75,7 +77,7 @@ namespace ArsenalMod
                     // The BuildModel and IconModel lambdas capture pp and only run later, when a
                     // model is built.
                     var pp = p;
-                    WoodKit.Catalog.Add(new ItemSpec
+                    Catalog.Add(new ItemSpec
                     {
                         Id = pp.Id, Name = pp.Name, Kind = PlaceKind.Ground, Price = pp.Price, RotateStep = 0,
                         StackLimit = 5, NotSold = true, IconColor = new Color(0.10f, 0.10f, 0.12f),
@@ -91,7 +93,7 @@ namespace ArsenalMod
                 }
 
                 // The rack: a walnut wall display.
-                WoodKit.Catalog.Add(new ItemSpec
+                Catalog.Add(new ItemSpec
                 {
                     Id = "ar_rack", Name = "Gun Rack", Kind = PlaceKind.Wall, Price = RackPrice,
                     RotateStep = 0, StackLimit = 2, NotSold = true, IconColor = new Color(0.3f, 0.18f, 0.08f),

@@ -7,7 +7,7 @@ using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.PlayerScripts;
 using MelonLoader;
 using S1API.Items.Storable;
-using S2_AR.ZenroLix;
+using S2_AR.WoodKit;
 using UnityEngine;
 
 namespace ArsenalMod;

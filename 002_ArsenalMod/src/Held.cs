@@ -40,6 +40,41 @@ namespace ArsenalMod
         public static void Reset() => Drop();
 
         /// <summary>
+        /// Each frame: finds the Arsenal gun in hand and keeps it tuned to its loadout, then runs the
+        /// aim, scope, firing, reload motion and laser for it.
+        /// </summary>
+        public static void Update()
+        {
+            Equippable_RangedWeapon w = null;
+            string id = null;
+            try
+            {
+                var inv = PlayerSingleton<PlayerInventory>.Instance;
+                id = inv != null ? inv.equippedSlot?.ItemInstance?.ID : null;
+                if (id != null && Guns.Get(id) != null && inv.equippable != null) w = inv.equippable.TryCast<Equippable_RangedWeapon>();
+            }
+            catch { }
+            if (w == null) { if (_ptr != IntPtr.Zero) Drop(); return; }
+            // A new weapon is told apart by its native pointer, not by the wrapper object.
+            if (w.Pointer != _ptr)
+            {
+                Drop();
+                HeldId = id; Spec = Guns.Get(id); Weapon = w; _ptr = w.Pointer;
+                _model = ArsModels.Find(w.transform, "AR_Model");
+            }
+            // A new gun (version -1) or a changed loadout is applied to the weapon.
+            if (_version != Loadouts.Version) { _version = Loadouts.Version; _l = Loadouts.Of(HeldId); Refresh(); }
+
+            // Any menu frees the cursor.
+            InMenu = ArsenalScreen.Open || Cursor.visible || Cursor.lockState != CursorLockMode.Locked;
+            try { _aim = InMenu ? 0f : Weapon.Aim; _wasReloading = Weapon.IsReloading; } catch { _aim = 0f; }
+            SetScoped(_l.Optic == Parts.Scope && Spec.Scope && _aim > 0.9f && !InMenu && !Reloading);
+            if (!InMenu) { if (Spec.Auto) AutoFire(); else Click(); }
+            ReloadMotion();
+            UpdateLaser(InMenu);
+        }
+
+        /// <summary>
         /// Clears every piece of held state. The timers go back to -10 so no reload motion or fire
         /// block carries over to the next gun.
         /// </summary>

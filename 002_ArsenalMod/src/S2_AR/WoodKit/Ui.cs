@@ -1,4 +1,4 @@
-namespace S2_AR.ElleFen;
+namespace S2_AR.WoodKit;
 
 using System;
 using System.Collections.Generic;
@@ -161,6 +161,19 @@ internal static class Ui {
         // A disabled button never takes the click, so the click stays for anything else under the
         // mouse.
         return enabled && Click(r);
+    }
+
+    /// <summary>The mouse as Capture last read it, in the same space as the rectangles.</summary>
+    public static Vector2 MousePos => _mouse;
+
+    /// <summary>A texture stretched over the rectangle, tinted by GUI.color.</summary>
+    public static void Image(Rect r, Texture tex) {
+        if (tex != null) GUI.DrawTexture(r, tex);
+    }
+
+    /// <summary>A texture scaled to fit inside the rectangle, keeping its shape, centred.</summary>
+    public static void Picture(Rect r, Texture tex) {
+        if (tex != null) GUI.DrawTexture(r, tex, ScaleMode.ScaleToFit);
     }
 
     private static readonly Dictionary<int, GUIStyle> Styles = new Dictionary<int, GUIStyle>();
