@@ -31,6 +31,7 @@ public static class Sim {
     public static void Start(string userData, IEnumerable<Assembly> parts) {
         if (Started) return;
         Started = true;
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         Directory.CreateDirectory(userData);
         MelonEnvironment.UserDataDirectory = userData;
         foreach (var asm in parts) {

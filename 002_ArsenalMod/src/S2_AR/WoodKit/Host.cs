@@ -19,7 +19,7 @@ internal static class Host {
     internal static MelonPreferences_Entry<bool> DevKeys;
     internal static bool InGame;
     private static Action _registered, _loaded, _unloaded;
-    private static Player _player;
+    private static IntPtr _player;
     private static SaveManager _saves;
 
     public static void Init(MelonMod mod, string id, string title, string prefix, Action registered, Action loaded, Action unloaded) {
@@ -42,7 +42,7 @@ internal static class Host {
             var lm = Singleton<LoadManager>.Instance;
             var pl = lm != null && lm.IsGameLoaded ? Player.Local : null;
             // A new player object is a new game, even without a menu in between.
-            if (InGame && pl != _player) Leave();
+            if (InGame && (pl == null || pl.Pointer != _player)) Leave();
             if (!InGame && pl != null) Enter(pl);
         } catch (Exception e) { Kit.Log?.Warning($"{Title}: {e.Message}"); }
         if (!InGame) return false;
@@ -58,7 +58,7 @@ internal static class Host {
 
     private static void Enter(Player pl) {
         InGame = true;
-        _player = pl;
+        _player = pl.Pointer;
         FortifyApi.ReadData();
         Placement.Restore();
         Call(_loaded);
@@ -66,7 +66,7 @@ internal static class Host {
 
     private static void Leave() {
         InGame = false;
-        _player = null;
+        _player = IntPtr.Zero;
         Call(_unloaded);
         Placement.Clear();
         FortifyApi.Clear();

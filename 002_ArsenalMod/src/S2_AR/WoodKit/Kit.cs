@@ -19,7 +19,7 @@ internal sealed class ItemSpec {
     public string Id, Name, Description;
     public PlaceKind Kind;
     public float Price;
-    /// <summary>Turn step while placing; 0 faces the item to the player.</summary>
+    /// <summary>Turn step while placing; every item uses 0: it faces the player, or out of its wall.</summary>
     public float RotateStep;
     public int StackLimit = 1;
     /// <summary>Kept out of the game's own shops: the mod sells it itself.</summary>
@@ -51,7 +51,7 @@ internal static class Kit {
     /// <summary>A placed object was picked up.</summary>
     public static event Action<Placement.Placed> Removed;
     /// <summary>False vetoes a pick-up.</summary>
-    public static Func<Placement.Placed, bool> CanPickUp;
+    public static Func<Placement.Placed, bool> CanPickUp { get; set; }
 
     internal static void Announce(Placement.Placed p, bool created) {
         try { (created ? Created : Removed)?.Invoke(p); }
