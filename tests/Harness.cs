@@ -1,6 +1,7 @@
 // Drives the stand-in game the way a player does: one game per test run, started once (the mod loader
 // starts each part once), with typed commands; results are read from the log, the GUI record and the world.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using StandIn;
@@ -28,4 +29,19 @@ internal static class Play
     public static string LogSince(int from) => string.Join("\n", Log.Lines.Skip(from));
 
     public static string Screen() => Sim.Run("screen");
+
+    /// <summary>Starts the stand-in game as its own process, as a player does, with the given user-data
+    /// folder (a new one when null), types the commands and returns all it printed.</summary>
+    public static string Restart(string userData, params string[] commands)
+    {
+        var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Game.dll"))
+            { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        start.Environment["STANDIN_USERDATA"] = userData ?? Path.Combine(Path.GetTempPath(), "bdar-run-" + Guid.NewGuid().ToString("N"));
+        using var game = Process.Start(start);
+        var output = game.StandardOutput.ReadToEndAsync();
+        foreach (var c in commands) game.StandardInput.WriteLine(c);
+        game.StandardInput.Close();
+        game.WaitForExit();
+        return output.Result;
+    }
 }
