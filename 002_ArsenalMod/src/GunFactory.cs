@@ -294,6 +294,9 @@ internal static class GunFactory
                 w.ReloadStartAnimTrigger = "Cock";
                 w.AutoCockAfterReload = false;
             }
+            // Off again: the donor's own reload, since the held copy was made with it on.
+            else if (!g.Rounds && d != null)
+            { w.ReloadType = d.ReloadType; w.ReloadStartTime = d.ReloadStartTime; w.ReloadStartAnimTrigger = d.ReloadStartAnimTrigger; w.AutoCockAfterReload = d.AutoCockAfterReload; }
         }
         // Round-by-round shotgun loads are 20% faster than the donor's, except on ar_lever.
         if (g.Rounds && g.Donor == Donor.Shotgun && d != null && g.Id != "ar_lever")

@@ -90,9 +90,10 @@ namespace StandIn
         public static List<GuiEntry> Entries { get; } = new();
         public static void Begin() => Entries.Clear();
 
-        /// <summary>One line per entry with text: kind, rect (rounded) and text.</summary>
-        public static string Dump() => string.Join("\n", Entries.Where(e => !string.IsNullOrEmpty(e.Text)).Select(e =>
-            string.Format(CultureInfo.InvariantCulture, "{0} [{1:0} {2:0} {3:0} {4:0}] {5}", e.Kind, e.Rect.x, e.Rect.y, e.Rect.width, e.Rect.height, e.Text.Replace("\n", "\\n"))));
+        /// <summary>One line per entry with text or picture: kind, rect (rounded) and text (a picture's size).</summary>
+        public static string Dump() => string.Join("\n", Entries.Where(e => !string.IsNullOrEmpty(e.Text) || e.Kind == "DrawTexture").Select(e =>
+            string.Format(CultureInfo.InvariantCulture, "{0} [{1:0} {2:0} {3:0} {4:0}] {5}", e.Kind, e.Rect.x, e.Rect.y, e.Rect.width, e.Rect.height,
+                e.Kind == "DrawTexture" ? $"{e.Texture.width}x{e.Texture.height}" : e.Text.Replace("\n", "\\n"))));
     }
 
     /// <summary>The game's log; every logger line ends here.</summary>

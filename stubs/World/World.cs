@@ -59,8 +59,10 @@ namespace StandIn
             _prefabs = holder.transform;
 
             Item<StorableItemDefinition>("grandfatherclock", "Grandfather Clock", 1200f, 1);
-            Gun<Equippable_RangedWeapon>("m1911", "M1911", 1000f, "M1911", "m1911mag", "M1911 Magazine", 40f, 10, 7, w => { });
-            Gun<Equippable_Revolver>("revolver", "Revolver", 1500f, "Revolver", "revolvercylinder", "Revolver Speed Loader", 60f, 10, 6, w =>
+            Gun<Equippable_RangedWeapon>("m1911", "M1911", 1000f, "M1911", "m1911mag", "M1911 Magazine", 40f, 1, 7, w => { });
+            // STANDIN_NO_REVOLVER set: a game without its revolver.
+            if (Environment.GetEnvironmentVariable("STANDIN_NO_REVOLVER") == null)
+            Gun<Equippable_Revolver>("revolver", "Revolver", 1500f, "Revolver", "revolvercylinder", "Revolver Speed Loader", 60f, 1, 6, w =>
             {
                 w.Damage = 60f; w.FireCooldown = 0.35f; w.Range = 50f; w.ReloadStartTime = 1.2f; w.AccuracyDropPerShot = 0.35f;
             });
@@ -100,6 +102,10 @@ namespace StandIn
             w.MagazineSize = size;
             tune(w);
             Part(w.transform, "Body", new Vector3(0.05f, 0.14f, 0.26f));
+            var flash = new GameObject("Muzzle Flash");     // the flash effect, switched off between shots
+            flash.transform.SetParent(w.transform, false);
+            Part(flash.transform, "Flash", new Vector3(0.04f, 0.04f, 0.04f));
+            flash.SetActive(false);
             new GameObject("FireSound").AddComponent<AudioSourceController>().transform.SetParent(w.transform, false);
             var twin = Prefab("Avatar_" + name).AddComponent<AvatarEquippable>();
             twin.AssetPath = "Avatar/Equippables/" + asset;
