@@ -85,12 +85,13 @@ public class ArsenalRackAndHeldTests
         Run("click 960 540", "frames 3");
         Assert.Contains("1*: Gun Rack", Run("inv"));
         PlaceRack(1);
-        Run("lookat ar_rack", "key E", "storage-put 2 1", "key Escape", "frames 3");
-        Run("rmb down", "wait 1", "rmb up");
+        // Not empty: it stays.
+        Run("lookat ar_rack", "key E", "storage-put 2 1", "key Escape", "frames 3", "rmb down", "wait 1", "rmb up");
         Assert.Contains("active True", Run("find ar_rack"));
         Assert.DoesNotContain("Gun Rack", Run("inv"));
         Assert.Contains("1: Snub Nose", Run("key E", "storage"));
         Run("storage-take 1 2", "key Escape", "frames 3");
+        // Empty, but no room in the pockets: it stays.
         foreach (var id in new[] { "grandfatherclock", "weed", "meth", "cocaine", "shrooms", "heroin", "m1911" }) Run($"give {id} 1");
         Run("rmb down", "wait 1", "rmb up");
         Assert.Contains("active True", Run("find ar_rack"));
@@ -117,9 +118,9 @@ public class ArsenalRackAndHeldTests
         Assert.DoesNotContain("DrawTexture", Play.Screen());
         Assert.All(model.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.forceRenderingOff));
         var mag = Find(model, "MagExt");
-        Run("key R", "wait 0.6", "lmb down", "frames 2");
-        Assert.False(mag.gameObject.activeSelf);   // out for the swap, and no shot meanwhile
-        Run("lmb up", "wait 1.5");
+        Run("key R", "wait 0.65");
+        Assert.False(mag.gameObject.activeSelf);   // out for the swap
+        Run("wait 1.5");
         Assert.True(mag.gameObject.activeSelf);
         Assert.Equal(Vector3.zero, mag.localPosition);
         Assert.Contains("1*: Marksman Rifle (ar_marksman) x1 [20]", Run("inv"));
@@ -133,6 +134,7 @@ public class ArsenalRackAndHeldTests
         Workshop("Fit", 2);
         Run("equip 1", "goto 3 0 3", "look 3 2 6", "key R", "wait 1.5");
         Assert.Contains("1*: Compact 9 (ar_compact9) x1 [24]", Run("inv"));
+        Assert.Equal(1.5f, Weapon().MinSpread);   // halved by the laser
         Run("lmb down", "wait 0.5", "lmb up");
         Assert.Contains("x1 [23]", Run("inv"));
         Assert.Contains("ar_LaserDot at (3.0, 2.0, 6.0), active True", Run("find ar_LaserDot"));

@@ -23,7 +23,11 @@ internal static class Play
     public static string Run(params string[] commands) => string.Join("\n", commands.Select(Sim.Run));
 
     /// <summary>Leaves any game, loads the slot and lets the parts settle.</summary>
-    public static void Load(int slot, int frames = 1200) => Run("menu", "load " + slot, "frames " + frames);
+    public static void Load(int slot, int frames = 1200)
+    {
+        Frame.Reset();   // what an earlier test left held is let go
+        Run("menu", "load " + slot, "frames " + frames);
+    }
 
     /// <summary>The log lines written since the given count.</summary>
     public static string LogSince(int from) => string.Join("\n", Log.Lines.Skip(from));
