@@ -77,6 +77,7 @@ public class BlowDartShopTests
         Assert.Contains("Blow Dart (bd_blowgun) x1", inv);
         Assert.Contains("Ketamine Vial (bd_ketamine) x5", inv);
         Assert.Contains("Cash $250", inv);
+        Assert.Contains("The view is held by a menu.", Play.Run("lookat Anna"));
         // Close closes it and the hint (cursor locked) is back.
         Click(null, "Close");
         Play.Run("frames 2");
@@ -168,7 +169,7 @@ public class BlowDartShopTests
         string ud = Path.Combine(Path.GetTempPath(), "bd-prefs-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(ud);
         File.WriteAllText(Path.Combine(ud, "MelonPreferences.cfg"), "[BlowDart]\nPriceMultiplier = -0.5\nAttachmentsKey = \"T\"\nSwitchDoseKey = \"f\"\n");
-        var o = Play.Restart(ud, "load 1", "frames 60", "goto 0 0 1.8", "lookat bd_StansCrate", "key E", "screen", "key Escape", "frames 5",
+        var o = Play.Restart(ud, "load 1", "wait 20", "goto 0 0 1.8", "lookat bd_StansCrate", "key E", "screen", "key Escape", "frames 5",
             "give bd_blowgun 1", "give weed 1", "equip 1", "find @T", "key T", "frames 3", "screen",
             "find @G", "key G", "frames 3", "screen", "key Escape", "frames 5", "find @F", "key F", "screen",
             "pref BlowDart AttachmentsKey T").Split("No active object named @");
@@ -182,6 +183,7 @@ public class BlowDartShopTests
         // A T set later stays T.
         var again = Play.Restart(ud, "load 1", "frames 5", "give bd_blowgun 1", "equip 1", "key T", "frames 3", "screen");
         Assert.Contains("[T] or [Esc] to close", again);
+        Directory.Delete(ud, true);
     }
 
     [Fact]
@@ -217,7 +219,7 @@ public class BlowDartShopTests
     [Fact]
     public void DevKeysGiveADartKitAndTakeYouToTheCrate()
     {
-        Play.Load(16, 60);
+        Play.Load(16);
         Play.Run("ctrl 9");
         Assert.DoesNotContain("bd_", Play.Run("inv"));
         try
@@ -239,7 +241,7 @@ public class BlowDartShopTests
     [Fact]
     public void OptionalPacksAreFoundByTheirAssembly()
     {
-        Play.Load(17, 60);
+        Play.Load(17);
         OpenShop();
         string s = Play.Screen();
         Assert.Contains("weed and shrooms from your pockets work too. Arsenal parts fit.", s);
@@ -256,12 +258,13 @@ public class BlowDartShopTests
         start.Environment["STANDIN_USERDATA"] = Path.Combine(dir, "UserData");
         using var game = Process.Start(start);
         var output = game.StandardOutput.ReadToEndAsync();
-        foreach (var c in new[] { "load 1", "frames 5", "find bd_StansCrate", "goto 0 0 1.8", "lookat bd_StansCrate", "key E", "screen",
+        foreach (var c in new[] { "load 1", "wait 20", "find bd_StansCrate", "goto 0 0 1.8", "lookat bd_StansCrate", "key E", "screen",
             "key Escape", "frames 5", "give bd_blowgun 1", "give ar_scope 1", "equip 1", "key G", "frames 3", "screen" })
             game.StandardInput.WriteLine(c);
         game.StandardInput.Close();
         game.WaitForExit();
         string o = output.Result;
+        Directory.Delete(dir, true);
         Assert.DoesNotContain("Loading Arsenal", o);
         Assert.Contains("bd_StansCrate at", o);
         Assert.Contains("STAN'S BLOW DARTS", o);
@@ -273,7 +276,7 @@ public class BlowDartShopTests
     [Fact]
     public void LeavingTheGameClosesEverythingAndLoadStartsClean()
     {
-        Play.Load(18, 60);
+        Play.Load(18);
         Play.Run("give bd_blowgun 1", "give bd_darts 5", "give weed 3", "equip 1");
         Shoot("Anna");
         Play.Run("wait 3");
@@ -284,7 +287,7 @@ public class BlowDartShopTests
         int from = Log.Lines.Count;
         Play.Run("menu");
         Assert.Contains("No active object", Play.Run("find bd_StansCrate"));
-        Play.Run("load 18", "frames 120");
+        Play.Run("load 18", "wait 20");
         string log = Play.LogSince(from);
         Assert.DoesNotContain("[WARNING]", log);
         Assert.DoesNotContain("[ERROR]", log);
@@ -292,9 +295,13 @@ public class BlowDartShopTests
         Assert.DoesNotContain("BLOW DART ATTACHMENTS", Play.Screen());
         Assert.DoesNotContain("bd_trip", Npc("Anna"));
         Assert.DoesNotContain("bd_", Play.Run("inv"));
+        // The dose loaded before is forgotten: the first in dose order is up.
+        Play.Run("give bd_blowgun 1", "give weed 1", "give heroin 1", "equip 1", "frames 30");
+        Assert.Contains("OPIOID  Heroin x1", Play.Screen());
+        Play.Run("equip 0");
         // The shop too: it closes, and the new game's cursor is locked again.
         OpenShop();
-        Play.Run("menu", "load 18", "frames 60");
+        Play.Run("menu", "load 18", "wait 20");
         Assert.DoesNotContain("STAN'S BLOW DARTS", Play.Screen());
         Play.Run("goto 0 0 1.8", "lookat bd_StansCrate");
         Assert.Contains(Hint, Play.Screen());

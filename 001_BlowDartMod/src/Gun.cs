@@ -347,7 +347,7 @@ internal static class Gun
     public static void Reset()
     {
         if (_held != null) Object.Destroy(_held);
-        _held = null; _fovOn = false; _aimK = 0f; _loads.Clear(); HideLaser();
+        _held = null; _fovOn = false; _aimK = 0f; _loads.Clear(); _loadId = null; HideLaser();
     }
 
     // The sight picture: a black bezel around a transparent centre, cached.
