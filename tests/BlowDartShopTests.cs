@@ -189,11 +189,11 @@ public class BlowDartShopTests
     [Fact]
     public void TripLengthEffectsAndPadButtonsFollowThePreferences()
     {
-        Play.Load(15, 60);
+        Play.Load(15, 120);
         try
         {
             Play.Run("pref BlowDart TripLength 0.2", "pref BlowDart ProductEffects false",
-                "give bd_blowgun 1", "give bd_darts 3", "give weed 2", "equip 1");
+                "give bd_blowgun 1", "give bd_darts 3", "give weed 2", "equip 1", "goto -7 0 -2");
             Shoot("Anna");
             Play.Run("wait 3");
             string anna = Npc("Anna");
@@ -277,7 +277,7 @@ public class BlowDartShopTests
     public void LeavingTheGameClosesEverythingAndLoadStartsClean()
     {
         Play.Load(18);
-        Play.Run("give bd_blowgun 1", "give bd_darts 5", "give weed 3", "equip 1");
+        Play.Run("give bd_blowgun 1", "give bd_darts 5", "give weed 3", "equip 1", "goto -7 0 -2");
         Shoot("Anna");
         Play.Run("wait 3");
         Assert.Contains("bd_trip", Npc("Anna"));

@@ -1145,7 +1145,7 @@ internal static class Trips
         // Skip the turn when the bone still holds exactly the rotation this method left last time.
         // That means the animator hasn't rewritten it since, and turning again would stack a
         // second offset on top of the first.
-        if (t.LastSet.TryGetValue(k, out var prev) && Quaternion.Angle(now, prev) < 0.001f) return;
+        if (t.LastSet.TryGetValue(k, out var prev) && now.Equals(prev)) return;
         // Pre-multiplying applies the turn about a world axis on top of whatever pose the animator
         // produced this frame.
         bone.rotation = Quaternion.AngleAxis(degrees, axis) * bone.rotation;
