@@ -245,7 +245,7 @@ public class BlowDartShootingTests
             Assert.Contains("vo Hurt (1)", stan);
             Assert.DoesNotContain("effects", stan);
             Assert.DoesNotContain("speed control", stan);
-            // Kicked in (1.8 s): the product's own effects, the trip speed, the glow, particles, the pose.
+            // Kicked in (1.8 s): the product's own effects, the trip speed, the glow, the pose.
             Play.Run("wait 2");
             stan = Npc("Stan");
             Assert.Contains("speed 0.18", stan);
@@ -253,9 +253,10 @@ public class BlowDartShootingTests
             Assert.Contains("effects weed", stan);
             var glow = Person("Stan").transform.Find("BD_TripGlow").GetComponent<Light>();
             Assert.Equal(new Color(0.35f, 0.90f, 0.30f), glow.color);
-            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "BD_Fx" && (t.position - new Vector3(0, 1.9f, 5)).magnitude < 1f);
             Assert.Equal(3, Posed("Stan"));
             Play.Run("wait 2.7");
+            // Particles come every 0.09 s, some of the time: after a few seconds some float by his head.
+            Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "BD_Fx" && (t.position - new Vector3(0, 1.9f, 5)).magnitude < 1f);
             var said = Npc("Stan");
             Assert.True(Regex.IsMatch(said, "says \"[^\"]*(?i:hehe|haha|dude|slop|moon|snack|doing)"), said);
             // 1.8 s + 35 s × 0.2: still tripping at 8.5 s, over by 9.2 s.
