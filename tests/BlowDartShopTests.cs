@@ -1,7 +1,6 @@
 // Issue 5: the Blow Dart's crate at Stan's, the shop, the attachments page, preferences, dev keys, the
 // optional packs and leaving the game, each typed into the stand-in game as a player does. Slots 10-19.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -250,21 +249,9 @@ public class BlowDartShopTests
         Play.Run("key Escape", "frames 4");
 
         // The same game without Arsenal's assembly beside it.
-        string dir = Path.Combine(Path.GetTempPath(), "bd-noar-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        foreach (var f in Directory.GetFiles(AppContext.BaseDirectory))
-            if (Regex.IsMatch(Path.GetFileName(f), @"^(Game|Stubs|0Harmony|EldeLio\.BlowDart)\.")) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-        var start = new ProcessStartInfo("dotnet", Path.Combine(dir, "Game.dll")) { RedirectStandardInput = true, RedirectStandardOutput = true };
-        start.Environment["STANDIN_USERDATA"] = Path.Combine(dir, "UserData");
-        using var game = Process.Start(start);
-        var output = game.StandardOutput.ReadToEndAsync();
-        foreach (var c in new[] { "load 1", "wait 20", "find bd_StansCrate", "goto 0 0 1.8", "lookat bd_StansCrate", "key E", "screen",
-            "key Escape", "frames 5", "give bd_blowgun 1", "give ar_scope 1", "equip 1", "key G", "frames 3", "screen" })
-            game.StandardInput.WriteLine(c);
-        game.StandardInput.Close();
-        game.WaitForExit();
-        string o = output.Result;
-        Directory.Delete(dir, true);
+        string o = Play.RestartWithout("EldeLio.Arsenal", null, "load 1", "wait 20", "find bd_StansCrate", "goto 0 0 1.8",
+            "lookat bd_StansCrate", "key E", "screen", "key Escape", "frames 5", "give bd_blowgun 1", "give ar_scope 1",
+            "equip 1", "key G", "frames 3", "screen");
         Assert.DoesNotContain("Loading Arsenal", o);
         Assert.Contains("bd_StansCrate at", o);
         Assert.Contains("STAN'S BLOW DARTS", o);

@@ -36,9 +36,20 @@ internal static class Play
 
     /// <summary>Starts the stand-in game as its own process, as a player does, with the given user-data
     /// folder (a new one when null), types the commands and returns all it printed.</summary>
-    public static string Restart(string userData, params string[] commands)
+    public static string Restart(string userData, params string[] commands) => RestartWithout(null, userData, commands);
+
+    /// <summary>The same, from a copy of the game's folder without the named part's assembly (none when null).</summary>
+    public static string RestartWithout(string part, string userData, params string[] commands)
     {
-        var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Game.dll"))
+        string dir = AppContext.BaseDirectory;
+        if (part != null)
+        {
+            dir = Path.Combine(Path.GetTempPath(), "bdar-without-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            foreach (var f in Directory.GetFiles(AppContext.BaseDirectory))
+                if (Path.GetFileName(f) != part + ".dll") File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+        }
+        var start = new ProcessStartInfo("dotnet", Path.Combine(dir, "Game.dll"))
             { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         start.Environment["STANDIN_USERDATA"] = userData ?? Path.Combine(Path.GetTempPath(), "bdar-run-" + Guid.NewGuid().ToString("N"));
         using var game = Process.Start(start);
@@ -46,6 +57,7 @@ internal static class Play
         foreach (var c in commands) game.StandardInput.WriteLine(c);
         game.StandardInput.Close();
         game.WaitForExit();
+        if (part != null) Directory.Delete(dir, true);
         return output.Result;
     }
 }
