@@ -66,7 +66,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     /// <summary>A native array of values; the constructor copies the managed array.</summary>
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
     {
-        public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] arr) : base((T[])arr.Clone()) { }
         public static implicit operator Il2CppStructArray<T>(T[] arr) => arr == null ? null : new Il2CppStructArray<T>(arr);
     }
@@ -74,7 +73,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     /// <summary>A native array of object references; the constructor copies the managed array.</summary>
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] arr) : base((T[])arr.Clone()) { }
         public static implicit operator Il2CppReferenceArray<T>(T[] arr) => arr == null ? null : new Il2CppReferenceArray<T>(arr);
     }
@@ -86,8 +84,6 @@ namespace Il2CppInterop.Runtime.Injection
     public static class ClassInjector
     {
         internal static readonly Dictionary<Type, List<Type>> Interfaces = new();
-
-        public static void RegisterTypeInIl2Cpp<T>() where T : class => RegisterTypeInIl2Cpp<T>(new RegisterTypeOptions());
 
         public static void RegisterTypeInIl2Cpp<T>(RegisterTypeOptions options) where T : class
             => Interfaces[typeof(T)] = new List<Type>(options?.Interfaces ?? (IEnumerable<Type>)Array.Empty<Type>());
@@ -107,7 +103,6 @@ namespace Il2CppInterop.Runtime.Injection
     public class Il2CppInterfaceCollection : List<Type>
     {
         public Il2CppInterfaceCollection(IEnumerable<Type> types) : base(types) { }
-        public static implicit operator Il2CppInterfaceCollection(Type[] types) => new(types);
     }
 }
 
@@ -128,7 +123,6 @@ namespace Il2CppSystem
         private readonly System.Type _t;
         internal Type(System.Type t) => _t = t;
         public string Name => _t.Name;
-        public string FullName => _t.FullName;
     }
 }
 

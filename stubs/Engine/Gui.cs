@@ -10,7 +10,6 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        public GUIContent() { }
         public GUIContent(string text) => this.text = text;
         public string text { get; set; }
     }
@@ -29,7 +28,7 @@ namespace UnityEngine
         {
             normal = new GUIStyleState { background = other.normal.background, textColor = other.normal.textColor };
             border = other.border; padding = other.padding; margin = other.margin;
-            fontSize = other.fontSize; alignment = other.alignment; fontStyle = other.fontStyle; wordWrap = other.wordWrap; richText = other.richText;
+            fontSize = other.fontSize; alignment = other.alignment; fontStyle = other.fontStyle; wordWrap = other.wordWrap;
         }
         public GUIStyleState normal { get; set; } = new();
         public RectOffset border { get; set; } = new();
@@ -40,7 +39,6 @@ namespace UnityEngine
         public TextAnchor alignment { get; set; }
         public FontStyle fontStyle { get; set; }
         public bool wordWrap { get; set; }
-        public bool richText { get; set; } = true;
 
         private float Size => fontSize > 0 ? fontSize : 13;
         private float Width(string line) => line.Length * Size * (fontStyle == FontStyle.Normal ? 0.5f : 0.55f);
@@ -62,39 +60,26 @@ namespace UnityEngine
     public class GUISkin
     {
         public GUIStyle label { get; set; } = new() { wordWrap = true };
-        public GUIStyle box { get; set; } = new() { alignment = TextAnchor.UpperCenter };
-        public GUIStyle button { get; set; } = new() { alignment = TextAnchor.MiddleCenter };
     }
 
     /// <summary>Each draw call becomes a StandIn.GuiLog entry: rect, text, colour (GUI.color times the
     /// text colour; for an empty label, times its background's first pixel) and texture.</summary>
     public static class GUI
     {
-        private static readonly GUISkin Skin = new();
         public static Color color { get; set; } = Color.white;
-        public static GUISkin skin => Skin;
+        public static GUISkin skin { get; } = new();
 
-        public static void Label(Rect position, string text) => Label(position, text, Skin.label);
+        public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Add("Label", position, text, style);
-        public static void Box(Rect position, string text) => Box(position, text, Skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Add("Box", position, text, style);
-
-        /// <summary>True when the left button comes up over the rect this frame.</summary>
-        public static bool Button(Rect position, string text) => Button(position, text, Skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style)
-        {
-            Add("Button", position, text, style);
-            var m = Input.mousePosition;
-            return Input.GetMouseButtonUp(0) && position.Contains(new Vector2(m.x, Screen.height - m.y));
-        }
+        public static void Box(Rect position, string text) => Add("Box", position, text, skin.label);
 
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill);
 
         /// <summary>ScaleToFit records the centred rect the texture takes.</summary>
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend = true, float imageAspect = 0)
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode)
         {
             if (image is null) return;
-            float a = imageAspect > 0 ? imageAspect : image.height > 0 ? (float)image.width / image.height : 1, r = position.width / position.height;
+            float a = image.height > 0 ? (float)image.width / image.height : 1, r = position.width / position.height;
             if (scaleMode == ScaleMode.ScaleToFit)
                 position = a > r ? new Rect(position.x, position.y + (position.height - position.width / a) / 2, position.width, position.width / a)
                                  : new Rect(position.x + (position.width - position.height * a) / 2, position.y, position.height * a, position.height);
@@ -103,9 +88,9 @@ namespace UnityEngine
 
         private static void Add(string kind, Rect r, string text, GUIStyle style)
         {
-            var bg = style?.normal.background;
-            Color tint = !string.IsNullOrEmpty(text) ? style?.normal.textColor ?? Color.white
-                : bg is not null && bg.isReadable && bg.width > 0 ? bg.GetPixel(0, 0) : Color.white;
+            var bg = style.normal.background;
+            Color tint = !string.IsNullOrEmpty(text) ? style.normal.textColor
+                : bg is Texture2D t && t.isReadable && t.width > 0 ? t.GetPixel(0, 0) : Color.white;
             StandIn.GuiLog.Entries.Add(new StandIn.GuiEntry { Kind = kind, Rect = r, Text = text ?? "", Color = color * tint, Texture = bg });
         }
     }

@@ -37,15 +37,12 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => Frame.Held(key);
         public static bool GetKeyDown(KeyCode key) => Frame.Down(key);
-        public static bool GetKeyUp(KeyCode key) => Frame.Up(key);
         public static bool GetMouseButton(int button) => Frame.Held(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => Frame.Down(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => Frame.Up(KeyCode.Mouse0 + button);
         /// <summary>Pixels, origin bottom-left.</summary>
         public static Vector3 mousePosition => new(Frame.Mouse.x, Frame.Mouse.y, 0);
         /// <summary>Notches this frame.</summary>
         public static Vector2 mouseScrollDelta => new(0, Frame.ScrollNow);
-        public static bool anyKeyDown => Frame.AnyDown;
     }
 
     public static class Cursor
@@ -56,8 +53,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; internal set; } = 1920;
-        public static int height { get; internal set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class Time
@@ -66,14 +63,31 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 }
 
 namespace UnityEngine.InputSystem
 {
+    public class InputDevice
+    {
+        protected readonly Dictionary<string, InputControl> Controls = new();
+        /// <summary>A control by its path ("buttonSouth", "dpad/up"), or null.</summary>
+        public InputControl this[string path] => path != null && Controls.TryGetValue(path, out var c) ? c : null;
+    }
+
+    /// <summary>The mouse: buttons, position in pixels (origin bottom-left), scroll 120 per notch.</summary>
+    public class Mouse : InputDevice
+    {
+        private static readonly Mouse Instance = new();
+        public static Mouse current => Instance;
+        private Mouse() { }
+        public ButtonControl leftButton { get; } = new(KeyCode.Mouse0);
+        public ButtonControl rightButton { get; } = new(KeyCode.Mouse1);
+        public Vector2Control position { get; } = new(() => Frame.Mouse);
+        public Vector2Control scroll { get; } = new(() => new Vector2(0, Frame.ScrollNow * 120f));
+    }
+
     /// <summary>Keyboard keys as the Input System numbers them.</summary>
     public enum Key
     {
@@ -82,43 +96,10 @@ namespace UnityEngine.InputSystem
         A = 15, B = 16, C = 17, D = 18, E = 19, F = 20, G = 21, H = 22, I = 23, J = 24, K = 25, L = 26, M = 27, N = 28, O = 29,
         P = 30, Q = 31, R = 32, S = 33, T = 34, U = 35, V = 36, W = 37, X = 38, Y = 39, Z = 40,
         Digit1 = 41, Digit2 = 42, Digit3 = 43, Digit4 = 44, Digit5 = 45, Digit6 = 46, Digit7 = 47, Digit8 = 48, Digit9 = 49, Digit0 = 50,
-        LeftShift = 51, RightShift = 52, LeftAlt = 53, RightAlt = 54, LeftCtrl = 55, RightCtrl = 56, LeftMeta = 57, RightMeta = 58,
-        ContextMenu = 59, Escape = 60, LeftArrow = 61, RightArrow = 62, UpArrow = 63, DownArrow = 64, Backspace = 65,
-        PageDown = 66, PageUp = 67, Home = 68, End = 69, Insert = 70, Delete = 71, CapsLock = 72, NumLock = 73,
-        PrintScreen = 74, ScrollLock = 75, Pause = 76, NumpadEnter = 77, NumpadDivide = 78, NumpadMultiply = 79,
-        NumpadPlus = 80, NumpadMinus = 81, NumpadPeriod = 82, NumpadEquals = 83,
-        Numpad0 = 84, Numpad1 = 85, Numpad2 = 86, Numpad3 = 87, Numpad4 = 88, Numpad5 = 89, Numpad6 = 90, Numpad7 = 91, Numpad8 = 92, Numpad9 = 93,
+        LeftShift = 51, RightShift = 52, LeftAlt = 53, RightAlt = 54, LeftCtrl = 55, RightCtrl = 56,
+        Escape = 60, LeftArrow = 61, RightArrow = 62, UpArrow = 63, DownArrow = 64, Backspace = 65,
+        PageDown = 66, PageUp = 67, Home = 68, End = 69, Insert = 70, Delete = 71,
         F1 = 94, F2 = 95, F3 = 96, F4 = 97, F5 = 98, F6 = 99, F7 = 100, F8 = 101, F9 = 102, F10 = 103, F11 = 104, F12 = 105
-    }
-
-    public class InputDevice
-    {
-        private readonly Dictionary<string, InputControl> _controls = new();
-        protected T Add<T>(string path, T c) where T : InputControl { _controls[path] = c; return c; }
-        /// <summary>A control by its path ("buttonSouth", "dpad/up"), or null.</summary>
-        public InputControl this[string path] => TryGetChildControl(path);
-        public InputControl TryGetChildControl(string path) => path != null && _controls.TryGetValue(path, out var c) ? c : null;
-        public TControl TryGetChildControl<TControl>(string path) where TControl : InputControl => TryGetChildControl(path) as TControl;
-    }
-
-    /// <summary>The mouse: buttons, position in pixels (origin bottom-left), scroll 120 per notch.</summary>
-    public class Mouse : InputDevice
-    {
-        private static readonly Mouse Instance = new();
-        public static Mouse current => Instance;
-        private Mouse()
-        {
-            leftButton = Add("leftButton", new ButtonControl(KeyCode.Mouse0));
-            rightButton = Add("rightButton", new ButtonControl(KeyCode.Mouse1));
-            middleButton = Add("middleButton", new ButtonControl(KeyCode.Mouse2));
-            position = Add("position", new Vector2Control(() => Frame.Mouse));
-            scroll = Add("scroll", new Vector2Control(() => new Vector2(0, Frame.ScrollNow * 120f)));
-        }
-        public ButtonControl leftButton { get; }
-        public ButtonControl rightButton { get; }
-        public ButtonControl middleButton { get; }
-        public Vector2Control position { get; }
-        public Vector2Control scroll { get; }
     }
 
     /// <summary>The keyboard: keyboard[Key.X] reads the same keys as Input.GetKey.</summary>
@@ -126,22 +107,12 @@ namespace UnityEngine.InputSystem
     {
         private static readonly Keyboard Instance = new();
         public static Keyboard current => Instance;
-        private readonly Dictionary<Key, KeyControl> _keys = new();
-        public KeyControl this[Key key]
-        {
-            get
-            {
-                if (_keys.TryGetValue(key, out var c)) return c;
-                string n = key.ToString().Replace("Digit", "Alpha").Replace("Numpad", "Keypad").Replace("Ctrl", "Control").Replace("Meta", "Command")
-                    .Replace("Enter", "Return").Replace("KeypadReturn", "KeypadEnter").Replace("Backquote", "BackQuote").Replace("NumLock", "Numlock")
-                    .Replace("PrintScreen", "Print").Replace("ContextMenu", "Menu");
-                Enum.TryParse(n, out KeyCode k);
-                return _keys[key] = new KeyControl(key, k);
-            }
-        }
+        private Keyboard() { }
+        public ButtonControl this[Key key] =>
+            new(Enum.Parse<KeyCode>(key.ToString().Replace("Digit", "Alpha").Replace("Ctrl", "Control").Replace("Enter", "Return").Replace("Backquote", "BackQuote")));
     }
 
-    /// <summary>A pad: exists once the game's driver has used one (StandIn.Frame.PressPad ...).</summary>
+    /// <summary>A pad: exists once the game's driver has used one (StandIn.Frame.TapPad).</summary>
     public class Gamepad : InputDevice
     {
         internal static readonly Gamepad Instance = new();
@@ -150,7 +121,7 @@ namespace UnityEngine.InputSystem
         {
             foreach (var n in new[] { "buttonSouth", "buttonEast", "buttonWest", "buttonNorth", "leftShoulder", "rightShoulder", "leftTrigger",
                 "rightTrigger", "leftStickPress", "rightStickPress", "dpad/up", "dpad/down", "dpad/left", "dpad/right", "start", "select" })
-                Add(n, new ButtonControl(n));
+                Controls[n] = new ButtonControl(n);
         }
     }
 }
@@ -159,21 +130,13 @@ namespace UnityEngine.InputSystem.Controls
 {
     public class InputControl { }
 
-    /// <summary>A button read from StandIn.Frame's state; down/up edges are this frame's.</summary>
+    /// <summary>A button read from StandIn.Frame's state; the down edge is this frame's.</summary>
     public class ButtonControl : InputControl
     {
         internal readonly object Id;
         internal ButtonControl(object id) => Id = id;
         public bool isPressed => Frame.Held(Id);
         public bool wasPressedThisFrame => Frame.Down(Id);
-        public bool wasReleasedThisFrame => Frame.Up(Id);
-        public float ReadValue() => isPressed ? 1f : 0f;
-    }
-
-    public class KeyControl : ButtonControl
-    {
-        internal KeyControl(Key key, KeyCode code) : base(code) => keyCode = key;
-        public Key keyCode { get; }
     }
 
     public class Vector2Control : InputControl

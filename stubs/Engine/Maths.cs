@@ -9,17 +9,8 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new(0, 0);
-        public static Vector2 one => new(1, 1);
-        public float magnitude => MathF.Sqrt(x * x + y * y);
         public float sqrMagnitude => x * x + y * y;
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public bool Equals(Vector2 o) => x.Equals(o.x) && y.Equals(o.y);
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y);
@@ -35,7 +26,6 @@ namespace UnityEngine
         public static Vector3 up => new(0, 1, 0);
         public static Vector3 down => new(0, -1, 0);
         public static Vector3 forward => new(0, 0, 1);
-        public static Vector3 back => new(0, 0, -1);
         public static Vector3 right => new(1, 0, 0);
         public static Vector3 left => new(-1, 0, 0);
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
@@ -49,17 +39,10 @@ namespace UnityEngine
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { float m = Dot(n, n); return m < 1e-15f ? v : v - n * (Dot(v, n) / m); }
-        public static float Angle(Vector3 a, Vector3 b)
-        {
-            float d = MathF.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
-            return d < 1e-15f ? 0 : MathF.Acos(Math.Clamp(Dot(a, b) / d, -1f, 1f)) * Mathf.Rad2Deg;
-        }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
         /// <summary>Approximate: equal when the difference is shorter than 1e-5.</summary>
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
@@ -87,22 +70,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z)
             => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-        /// <summary>The Euler angles (degrees, 0..360) that Euler turns back into this rotation.</summary>
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                float m12 = 2 * (y * z - w * x), m02 = 2 * (x * z + w * y), m22 = 1 - 2 * (x * x + y * y);
-                float m10 = 2 * (x * y + w * z), m11 = 1 - 2 * (x * x + z * z), m00 = 1 - 2 * (y * y + z * z), m20 = 2 * (x * z - w * y);
-                float ax = MathF.Asin(Math.Clamp(-m12, -1f, 1f)), ay, az;
-                if (MathF.Abs(m12) < 0.99999f) { ay = MathF.Atan2(m02, m22); az = MathF.Atan2(m10, m11); }
-                else { ay = MathF.Atan2(-m20, m00); az = 0; }
-                static float Wrap(float r) => Mathf.Repeat(r * Mathf.Rad2Deg, 360f);
-                return new Vector3(Wrap(ax), Wrap(ay), Wrap(az));
-            }
-            set => this = Euler(value);
-        }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
@@ -152,7 +119,6 @@ namespace UnityEngine
             else { float th = MathF.Acos(d), s = MathF.Sin(th); ka = MathF.Sin((1 - t) * th) / s; kb = MathF.Sin(t * th) / s; }
             return new Quaternion(a.x * ka + b.x * kb, a.y * ka + b.y * kb, a.z * ka + b.z * kb, a.w * ka + b.w * kb).Normalized();
         }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => Slerp(a, b, t);
 
         /// <summary>a * b applies b first, then a.</summary>
         public static Quaternion operator *(Quaternion a, Quaternion b) => new(
@@ -184,11 +150,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1, 1);
         public static Color black => new(0, 0, 0, 1);
-        public static Color clear => new(0, 0, 0, 0);
-        public static Color red => new(1, 0, 0, 1);
-        public static Color green => new(0, 1, 0, 1);
-        public static Color blue => new(0, 0, 1, 1);
-        public static Color yellow => new(1, 0.92156863f, 0.015686275f, 1);
         public static Color gray => new(0.5f, 0.5f, 0.5f, 1);
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -206,13 +167,11 @@ namespace UnityEngine
         }
 
         private static float ToGamma(float v) => v <= 0.0031308f ? 12.92f * v : 1.055f * MathF.Pow(v, 1 / 2.4f) - 0.055f;
-        private static float ToLinear(float v) => v <= 0.04045f ? v / 12.92f : MathF.Pow((v + 0.055f) / 1.055f, 2.4f);
         /// <summary>Linear to sRGB per channel; alpha unchanged.</summary>
         public Color gamma => new(ToGamma(r), ToGamma(g), ToGamma(b), a);
-        public Color linear => new(ToLinear(r), ToLinear(g), ToLinear(b), a);
         public static Color operator *(Color c, float f) => new(c.r * f, c.g * f, c.b * f, c.a * f);
         public static Color operator *(Color c, Color d) => new(c.r * d.r, c.g * d.g, c.b * d.b, c.a * d.a);
-        public static Color operator +(Color c, Color d) => new(c.r + d.r, c.g + d.g, c.b + d.b, c.a + d.a);
+        public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
         public static bool operator ==(Color c, Color d) => c.Equals(d);
         public static bool operator !=(Color c, Color d) => !c.Equals(d);
         public bool Equals(Color o) => r.Equals(o.r) && g.Equals(o.g) && b.Equals(o.b) && a.Equals(o.a);
@@ -225,7 +184,6 @@ namespace UnityEngine
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
         public static implicit operator Color32(Color c)
         {
             static byte B(float v) => (byte)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
@@ -239,12 +197,10 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float xMin => x;
-        public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 center => new(x + width / 2, y + height / 2);
-        public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
+        public bool Contains(Vector2 p) => p.x >= x && p.x < xMax && p.y >= y && p.y < yMax;
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
     }
 
@@ -261,17 +217,17 @@ namespace UnityEngine
     {
         private Vector3 _c, _e;
         public Bounds(Vector3 center, Vector3 size) { _c = center; _e = size * 0.5f; }
-        public Vector3 center { get => _c; set => _c = value; }
-        public Vector3 extents { get => _e; set => _e = value; }
-        public Vector3 size { get => _e * 2f; set => _e = value * 0.5f; }
+        public Vector3 center => _c;
+        public Vector3 extents => _e;
+        public Vector3 size => _e * 2f;
         public Vector3 min => _c - _e;
         public Vector3 max => _c + _e;
         public void SetMinMax(Vector3 lo, Vector3 hi) { _e = (hi - lo) * 0.5f; _c = lo + _e; }
         public void Encapsulate(Vector3 p)
             => SetMinMax(new(MathF.Min(min.x, p.x), MathF.Min(min.y, p.y), MathF.Min(min.z, p.z)),
                          new(MathF.Max(max.x, p.x), MathF.Max(max.y, p.y), MathF.Max(max.z, p.z)));
-        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+        /// <summary>Corner i (0..7): bits 1, 2, 4 pick the +x, +y, +z side.</summary>
+        internal Vector3 Corner(int i) => _c + Vector3.Scale(_e, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1));
         public override string ToString() => $"Center: {_c}, Extents: {_e}";
     }
 
@@ -279,9 +235,8 @@ namespace UnityEngine
     {
         private Vector3 _d;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; _d = direction.normalized; }
-        public Vector3 origin { get; set; }
-        public Vector3 direction { get => _d; set => _d = value.normalized; }
-        public Vector3 GetPoint(float distance) => origin + _d * distance;
+        public Vector3 origin { get; }
+        public Vector3 direction => _d;
     }
 
     public static class Mathf
@@ -289,8 +244,6 @@ namespace UnityEngine
         public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
-        public const float Infinity = float.PositiveInfinity;
-        public const float Epsilon = float.Epsilon;
         public static float Abs(float f) => MathF.Abs(f);
         public static int Abs(int i) => Math.Abs(i);
         public static float Max(float a, float b) => a > b ? a : b;
@@ -305,23 +258,18 @@ namespace UnityEngine
         public static int RoundToInt(float f) => (int)MathF.Round(f);
         public static float Floor(float f) => MathF.Floor(f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
-        public static float Ceil(float f) => MathF.Ceiling(f);
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-        public static float Sign(float f) => f >= 0 ? 1f : -1f;
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
         public static float Tan(float f) => MathF.Tan(f);
         public static float Atan(float f) => MathF.Atan(f);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-        public static float Acos(float f) => MathF.Acos(f);
-        public static float Asin(float f) => MathF.Asin(f);
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Exp(float f) => MathF.Exp(f);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
         /// <summary>t wrapped into [0, length), negative t included.</summary>
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static float MoveTowards(float current, float target, float maxDelta)
             => MathF.Abs(target - current) <= maxDelta ? target : current + MathF.Sign(target - current) * maxDelta;
         public static float SmoothStep(float from, float to, float t)
@@ -331,14 +279,13 @@ namespace UnityEngine
             return to * t + from * (1f - t);
         }
         public static bool Approximately(float a, float b)
-            => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), Epsilon * 8);
+            => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8);
     }
 
-    /// <summary>Seeded (InitState), so runs repeat.</summary>
+    /// <summary>Seeded, so runs repeat.</summary>
     public static class Random
     {
-        private static System.Random _r = new(1);
-        public static void InitState(int seed) => _r = new System.Random(seed);
+        private static readonly System.Random _r = new(1);
         /// <summary>min included, max excluded (min when they meet).</summary>
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive > minInclusive ? _r.Next(minInclusive, maxExclusive) : minInclusive;
         /// <summary>Both ends included.</summary>
@@ -352,6 +299,5 @@ namespace UnityEngine
         {
             get { Vector2 p; do p = new(Range(-1f, 1f), Range(-1f, 1f)); while (p.sqrMagnitude > 1f); return p; }
         }
-        public static Vector3 onUnitSphere => insideUnitSphere.normalized is var v && v != Vector3.zero ? v : Vector3.up;
     }
 }

@@ -19,9 +19,6 @@ namespace UnityEngine
         internal bool Dead;
         private static readonly List<(Object o, float at)> Pending = new();
 
-        public Object() { }
-        public Object(IntPtr pointer) : base(pointer) { }
-
         public string name { get => GetName(); set => SetName(value); }
         internal virtual string GetName() => _name;
         internal virtual void SetName(string n) => _name = n;
@@ -52,7 +49,6 @@ namespace UnityEngine
             if (t <= 0) Destroy(obj);
             else Pending.Add((obj, Time.time + t));
         }
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         internal static void RunPending()
         {
@@ -67,29 +63,20 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target)
         {
             if (target is GameObject g) g.transform.root.gameObject.Persistent = true;
-            else if (target is Component c) c.transform.root.gameObject.Persistent = true;
         }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null, false, true);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, parent, false, parent == null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
             => (T)Copy(original, parent, worldPositionStays, parent == null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var c = Instantiate(original);
-            var t = (c as GameObject)?.transform ?? (c as Component)?.transform;
-            if (t != null) t.SetPositionAndRotation(position, rotation);
-            return c;
-        }
 
-        /// <summary>A GameObject (or a component's GameObject) is copied with its whole hierarchy and its
-        /// components (memberwise, no constructor runs); references to objects inside the copied hierarchy
-        /// are pointed at their copies. Any other object is copied memberwise.</summary>
+        /// <summary>A GameObject is copied with its whole hierarchy and its components (memberwise, no
+        /// constructor runs); references to objects inside the copied hierarchy are pointed at their
+        /// copies. Any other object is copied memberwise.</summary>
         private static Object Copy(Object original, Transform parent, bool stays, bool atRoot)
         {
-            if (original is GameObject || original is Component)
+            if (original is GameObject go)
             {
-                var go = (original as GameObject) ?? ((Component)original).gameObject;
                 var map = new Dictionary<Object, Object>();
                 var root = CloneTree(go, map);
                 root.name = go.name + "(Clone)";
@@ -104,7 +91,7 @@ namespace UnityEngine
                             object v = f.GetValue(c), r = Remap(v, map);
                             if (!ReferenceEquals(v, r)) f.SetValue(c, r);
                         }
-                return original is GameObject ? root : map[original];
+                return root;
             }
             var copy = original.Clone();
             copy.name = original.name + "(Clone)";
@@ -158,26 +145,14 @@ namespace UnityEngine
             return c;
         }
 
-        /// <summary>Components of T (or GameObjects) on active objects that are not destroyed.</summary>
+        /// <summary>Components of T on active objects that are not destroyed.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object
-            => GameObject.All.Where(g => g.activeInHierarchy)
-                .SelectMany(g => typeof(T) == typeof(GameObject) ? new Object[] { g } : g.Components.ToArray())
-                .OfType<T>().ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+            => GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<T>().ToArray();
     }
 
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => Activator.CreateInstance<T>();
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type);
-    }
-
-    /// <summary>A yield instruction for MelonCoroutines: waits that many seconds of game time.</summary>
-    public class WaitForSeconds
-    {
-        internal readonly float Seconds;
-        internal float Until;
-        public WaitForSeconds(float seconds) => Seconds = seconds;
     }
 
     public sealed class GameObject : Object
@@ -187,7 +162,6 @@ namespace UnityEngine
         internal bool ActiveSelf = true, Persistent;
         private readonly Transform _t;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -200,7 +174,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => ActiveSelf;
         public bool activeInHierarchy => ActiveSelf && !Dead && (_t.parent is null || _t.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => ActiveSelf = value;
@@ -216,7 +189,6 @@ namespace UnityEngine
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         /// <summary>This object and its descendants, depth first, parents before children.</summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -243,23 +215,20 @@ namespace UnityEngine
         /// <summary>An active object of that name, or null.</summary>
         public static GameObject Find(string name) => All.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
 
-        public static GameObject FindWithTag(string tag) => All.FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
-
         /// <summary>A primitive with a MeshFilter (a box mesh of the primitive's size), a MeshRenderer
-        /// and a BoxCollider around it. Cylinder and Capsule are 2 tall and 1 wide; Quad and Plane are flat.</summary>
+        /// and a BoxCollider around it. Cylinder and Capsule are 2 tall and 1 wide; the Quad is flat.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var g = new GameObject(type.ToString());
             Vector3 size = type switch
             {
                 PrimitiveType.Cylinder or PrimitiveType.Capsule => new Vector3(1, 2, 1),
-                PrimitiveType.Plane => new Vector3(10, 0, 10),
                 PrimitiveType.Quad => new Vector3(1, 1, 0),
                 _ => Vector3.one
             };
             var mesh = new Mesh { name = type.ToString() };
             var v = new Vector3[8];
-            for (int i = 0; i < 8; i++) v[i] = Vector3.Scale(size * 0.5f, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1));
+            for (int i = 0; i < 8; i++) v[i] = new Bounds(Vector3.zero, size).Corner(i);
             mesh.vertices = v;
             g.AddComponent<MeshFilter>().sharedMesh = mesh;
             g.AddComponent<MeshRenderer>();
@@ -282,8 +251,6 @@ namespace UnityEngine
         internal GameObject Owner;
         public GameObject gameObject => Owner;
         public Transform transform => Owner?.transform;
-        public string tag { get => Owner.tag; set => Owner.tag = value; }
-        public bool CompareTag(string t) => Owner.tag == t;
         internal override string GetName() => Owner?.name ?? base.GetName();
         internal override void SetName(string n) { if (Owner is null) base.SetName(n); else Owner.name = n; }
 
@@ -312,7 +279,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour { }
 
     /// <summary>Position, rotation and scale, local to the parent.</summary>
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         private Vector3 _p, _s = Vector3.one;
         private Quaternion _r = Quaternion.identity;
@@ -324,7 +291,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => _p; set => _p = value; }
         public Quaternion localRotation { get => _r; set => _r = value; }
         public Vector3 localScale { get => _s; set => _s = value; }
-        public Vector3 localEulerAngles { get => _r.eulerAngles; set => _r = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -336,19 +302,15 @@ namespace UnityEngine
             get => _parent is null ? _r : _parent.rotation * _r;
             set => _r = _parent is null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent is null ? _s : Vector3.Scale(_parent.lossyScale, _s);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
         public Transform root => _parent is null ? this : _parent.root;
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
-        public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         /// <summary>worldPositionStays false keeps the local values under the new parent.</summary>
         public void SetParent(Transform p, bool worldPositionStays)
@@ -383,7 +345,6 @@ namespace UnityEngine
         /// <summary>Rotation only.</summary>
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
 
         /// <summary>A direct child by name, or a "child/grandchild" path; null when not found.</summary>
         public Transform Find(string n)
@@ -404,12 +365,10 @@ namespace UnityEngine
             return false;
         }
 
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        public void LookAt(Vector3 worldPosition)
         {
             var d = worldPosition - position;
-            if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp);
+            if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, Vector3.up);
         }
-        public void LookAt(Transform target) => LookAt(target.position);
     }
 }

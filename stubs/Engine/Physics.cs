@@ -19,19 +19,13 @@ namespace UnityEngine
     public struct LayerMask
     {
         private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-        public int value { get; set; }
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new() { value = v };
         /// <summary>The built-in layer names; "" for a layer without one.</summary>
         public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
-        public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(Names, name);
-        public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
 
         /// <summary>This collider only, whatever its layer.</summary>
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
@@ -76,49 +70,40 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Queries against enabled box colliders of active objects on the masked layers.</summary>
+    /// <summary>Queries against enabled box colliders of active objects on the masked layers (none is a trigger).
+    /// The callers give every argument.</summary>
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-
-        private static IEnumerable<BoxCollider> Colliders(int mask, QueryTriggerInteraction q)
+        private static IEnumerable<BoxCollider> Colliders(int mask)
             => GameObject.All.Where(g => g.activeInHierarchy && (mask & 1 << g.layer) != 0)
-                .SelectMany(g => g.Components.OfType<BoxCollider>())
-                .Where(c => c.enabled && !(c.isTrigger && q == QueryTriggerInteraction.Ignore)).ToList();
+                .SelectMany(g => g.Components.OfType<BoxCollider>()).Where(c => c.enabled).ToList();
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             var hits = new List<RaycastHit>();
-            foreach (var c in Colliders(layerMask, queryTriggerInteraction))
+            foreach (var c in Colliders(layerMask))
                 if (c.Hit(origin, direction, maxDistance, out var h)) hits.Add(h);
             return hits.ToArray();
         }
 
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         /// <summary>The nearest hit.</summary>
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             var all = RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
             hitInfo = all.OrderBy(h => h.distance).FirstOrDefault();
             return all.Length > 0;
         }
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         /// <summary>Does a box (half extents, rotated) overlap any collider? Separating-axis test.</summary>
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
-            if (orientation.Equals(default(Quaternion))) orientation = Quaternion.identity;
-            foreach (var c in Colliders(layerMask, queryTriggerInteraction))
+            foreach (var c in Colliders(layerMask))
                 if (Overlap(center, halfExtents, orientation, c.WorldCenter, c.Half, c.transform.rotation)) return true;
             return false;
         }

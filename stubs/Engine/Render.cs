@@ -50,69 +50,42 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A material: its shader, properties by name, keywords and tags.</summary>
+    /// <summary>A material: its shader and properties by name.</summary>
     public class Material : Object
     {
         internal Dictionary<string, object> Values = new();
-        internal HashSet<string> Keywords = new();
-        internal Dictionary<string, string> Tags = new();
 
         public Material(Shader shader) => this.shader = shader;
-        public Material(Material source) { name = source.name; CopyFrom(source); }
-
-        private void CopyFrom(Material m)
-        {
-            shader = m.shader; renderQueue = m.renderQueue;
-            Values = new(m.Values); Keywords = new(m.Keywords); Tags = new(m.Tags);
-        }
-        internal override Object Clone() { var c = (Material)base.Clone(); c.CopyFrom(this); return c; }
+        public Material(Material source) { name = source.name; shader = source.shader; renderQueue = source.renderQueue; Values = new(source.Values); }
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Color color { get => Values.TryGetValue("_Color", out var v) && v is Color c ? c : Color.white; set => SetColor("_Color", value); }
+        public Texture mainTexture { set => SetTexture("_MainTex", value); }
         public bool HasProperty(string name) => Values.ContainsKey(name) || (shader?.Props?.Contains(name) ?? false);
         public void SetColor(string name, Color value) => Values[name] = value;
-        public Color GetColor(string name) => Values.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
         public void SetFloat(string name, float value) => Values[name] = value;
-        public float GetFloat(string name) => Values.TryGetValue(name, out var v) ? Convert.ToSingle(v) : 0f;
         public void SetInt(string name, int value) => Values[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => Values[name] = value;
-        public Texture GetTexture(string name) => Values.TryGetValue(name, out var v) ? v as Texture : null;
-        public void SetOverrideTag(string tag, string val) => Tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => Tags.TryGetValue(tag, out var v) ? v : "";
-        public void EnableKeyword(string keyword) => Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => Keywords.Contains(keyword);
+        /// <summary>Tags and keywords only steer drawing, which nothing here reads.</summary>
+        public void SetOverrideTag(string tag, string val) { }
+        public void EnableKeyword(string keyword) { }
     }
 
+    /// <summary>Per-renderer overrides only steer drawing, which nothing here reads.</summary>
     public class MaterialPropertyBlock
     {
-        internal readonly Dictionary<string, Color> Colors = new();
-        public void SetColor(string name, Color value) => Colors[name] = value;
-        public Color GetColor(string name) => Colors.TryGetValue(name, out var c) ? c : default;
+        public void SetColor(string name, Color value) { }
     }
 
     public class Mesh : Object
     {
         private Vector3[] _v = Array.Empty<Vector3>();
-        private readonly List<int[]> _subs = new() { Array.Empty<int>() };
 
         /// <summary>Setting the vertices recomputes the bounds.</summary>
         public Il2CppStructArray<Vector3> vertices { get => _v; set { _v = (Vector3[])value ?? Array.Empty<Vector3>(); RecalculateBounds(); } }
-        public Il2CppStructArray<int> triangles { get => _subs.SelectMany(t => t).ToArray(); set { subMeshCount = 1; _subs[0] = (int[])value; } }
-        public Il2CppStructArray<Vector3> normals { get; set; }
-        public Il2CppStructArray<Vector2> uv { get; set; }
+        public Il2CppStructArray<int> triangles { get; set; }
         public Bounds bounds { get; set; }
-        public int vertexCount => _v.Length;
-        public int subMeshCount
-        {
-            get => _subs.Count;
-            set { while (_subs.Count < value) _subs.Add(Array.Empty<int>()); if (_subs.Count > value) _subs.RemoveRange(value, _subs.Count - value); }
-        }
-        public void SetTriangles(int[] tris, int submesh) => _subs[submesh] = tris;
-        public int[] GetTriangles(int submesh) => _subs[submesh];
 
         public void RecalculateBounds()
         {
@@ -122,31 +95,19 @@ namespace UnityEngine
             bounds = b;
         }
 
-        /// <summary>Per-vertex normals from the faces around each vertex.</summary>
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_v.Length];
-            int[] t = triangles;
-            for (int i = 0; i + 2 < t.Length; i += 3)
-            {
-                var f = Vector3.Cross(_v[t[i + 1]] - _v[t[i]], _v[t[i + 2]] - _v[t[i]]);
-                n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
-            }
-            normals = n.Select(x => x.normalized).ToArray();
-        }
+        /// <summary>Normals only steer lighting, which nothing here reads.</summary>
+        public void RecalculateNormals() { }
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
         private Material[] _mats = Array.Empty<Material>();
         private bool _own;
-        internal MaterialPropertyBlock Block;
 
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => _mats.Length > 0 ? _mats[0] : null; set { _mats = new[] { value }; _own = false; } }
@@ -162,8 +123,7 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public uint renderingLayerMask { get; set; } = 1;
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => Block = properties;
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { if (Block != null) foreach (var (k, v) in Block.Colors) dest.Colors[k] = v; }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
 
         /// <summary>World box around the mesh (MeshFilter on the same object), else a point.</summary>
         public Bounds bounds
@@ -175,7 +135,7 @@ namespace UnityEngine
                 if (m is null) return new Bounds(t.position, Vector3.zero);
                 Bounds lb = m.bounds, b = new(t.TransformPoint(lb.min), Vector3.zero);
                 for (int i = 0; i < 8; i++)
-                    b.Encapsulate(t.TransformPoint(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1))));
+                    b.Encapsulate(t.TransformPoint(lb.Corner(i)));
                 return b;
             }
         }
@@ -209,12 +169,9 @@ namespace UnityEngine
         private Color32[] _px;
         private bool _readable = true;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        { this.width = width; this.height = height; format = textureFormat; _px = new Color32[width * height]; }
-        internal override Object Clone() { var c = (Texture2D)base.Clone(); c._px = (Color32[])_px.Clone(); return c; }
+        { this.width = width; this.height = height; _px = new Color32[width * height]; }
 
-        public TextureFormat format { get; }
         public override bool isReadable => _readable;
 
         /// <summary>Exactly width × height × 4 bytes, RGBA.</summary>
@@ -224,10 +181,8 @@ namespace UnityEngine
             for (int i = 0; i < _px.Length; i++) _px[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
         }
         public void SetPixels32(Il2CppStructArray<Color32> colors) => ((Color32[])colors).CopyTo(_px, 0);
-        public Il2CppStructArray<Color32> GetPixels32() => _readable ? _px : throw new UnityException("Texture '" + name + "' is not readable.");
-        public void SetPixels(Color[] colors) { for (int i = 0; i < _px.Length; i++) _px[i] = colors[i]; }
-        public void SetPixel(int x, int y, Color color) => _px[y * width + x] = color;
         public Color GetPixel(int x, int y) => _px[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
+        public Il2CppStructArray<Color32> GetPixels32() => _readable ? _px : throw new UnityException("Texture '" + name + "' is not readable.");
         public void Apply() => Apply(true, false);
         /// <summary>makeNoLongerReadable: GetPixels32 no longer works afterwards.</summary>
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) _readable = false; }
@@ -235,23 +190,18 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
-        public int depth { get; }
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
         public int antiAliasing { get; set; } = 1;
-        private bool _created;
-        public bool Create() => _created = true;
-        public void Release() => _created = false;
-        public bool IsCreated() => _created;
+        /// <summary>Nothing here draws into it, so there is nothing to allocate or free.</summary>
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-            => new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            => new() { texture = texture };
     }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
@@ -261,7 +211,6 @@ namespace UnityEngine
         /// <summary>The first enabled camera on an active object tagged "MainCamera", or null.</summary>
         public static Camera main => GameObject.All.Where(g => g.tag == "MainCamera" && g.activeInHierarchy)
             .SelectMany(g => g.Components.OfType<Camera>()).FirstOrDefault(c => c.enabled);
-        public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray();
 
         /// <summary>Vertical, in degrees.</summary>
         public float fieldOfView { get; set; } = 60f;
@@ -276,8 +225,6 @@ namespace UnityEngine
         public Color backgroundColor { get; set; }
         public float aspect => targetTexture is not null ? (float)targetTexture.width / targetTexture.height
             : Screen.width * rect.width / (Screen.height * rect.height);
-        public int pixelWidth => targetTexture?.width ?? (int)(Screen.width * rect.width);
-        public int pixelHeight => targetTexture?.height ?? (int)(Screen.height * rect.height);
 
         /// <summary>x, y in 0..1 across the view; z the distance in front of the camera.</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -286,18 +233,6 @@ namespace UnityEngine
             float h = MathF.Tan(fieldOfView * Mathf.Deg2Rad / 2) * p.z;
             return new Vector3(0.5f + p.x / (2 * h * aspect), 0.5f + p.y / (2 * h), p.z);
         }
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
-        public Ray ViewportPointToRay(Vector3 pos)
-        {
-            float h = MathF.Tan(fieldOfView * Mathf.Deg2Rad / 2);
-            var d = new Vector3((pos.x - 0.5f) * 2 * h * aspect, (pos.y - 0.5f) * 2 * h, 1);
-            return new Ray(transform.position, transform.rotation * d);
-        }
-        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(new Vector3(pos.x / pixelWidth, pos.y / pixelHeight, 0));
     }
 
     public class Light : Behaviour
@@ -313,50 +248,34 @@ namespace UnityEngine
     /// a rig with a "Hips" or "Head" bone is human.</summary>
     public class Animator : Behaviour
     {
-        public float speed { get; set; } = 1f;
         public bool isHuman => GetBoneTransform(HumanBodyBones.Hips) is not null || GetBoneTransform(HumanBodyBones.Head) is not null;
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
             => GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == humanBoneId.ToString());
     }
 
+    /// <summary>Nothing here plays sound: a clip keeps its length, not its samples.</summary>
     public class AudioClip : Object
     {
-        private float[] _data;
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         /// <summary>Seconds: samples / frequency.</summary>
         public float length => (float)samples / frequency;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
-        public bool SetData(Il2CppStructArray<float> data, int offsetSamples)
-        {
-            Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(_data, offsetSamples * channels, data, 0, Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
+            => new() { name = name, samples = lengthSamples, frequency = frequency };
+        public bool SetData(Il2CppStructArray<float> data, int offsetSamples) => true;
     }
 
+    /// <summary>Settings only: nothing here plays sound.</summary>
     public class AudioSource : Behaviour
     {
-        private float _until = float.NegativeInfinity;
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
         public float spatialBlend { get; set; }
         public bool playOnAwake { get; set; } = true;
         public AudioRolloffMode rolloffMode { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public bool isPlaying => clip is not null && (loop ? _until > float.NegativeInfinity : Time.time < _until);
-        public void Play() => _until = Time.time + (clip?.length ?? 0);
-        public void Stop() => _until = float.NegativeInfinity;
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        public void Play() { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 }

@@ -21,17 +21,14 @@ namespace StandIn
 
         internal static bool Held(object id) => _now.Contains(id);
         internal static bool Down(object id) => _now.Contains(id) && !_last.Contains(id);
-        internal static bool Up(object id) => !_now.Contains(id) && _last.Contains(id);
-        internal static bool AnyDown => _now.Any(k => !_last.Contains(k));
 
         public static void Begin(float dt)
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = dt;
             Time.unscaledTime += dt;
-            Time.realtimeSinceStartup += dt;
-            Time.deltaTime = dt * Time.timeScale;
-            Time.time += Time.deltaTime;
+            Time.deltaTime = dt;
+            Time.time += dt;
             _last = _now;
             _now = new HashSet<object>(Want);
             ScrollNow = _scrollNext;
@@ -63,18 +60,14 @@ namespace StandIn
         /// <summary>Notches for the next frame: Input.mouseScrollDelta.y = notches, Mouse.scroll.y = 120 × notches.</summary>
         public static void Scroll(float notches) => _scrollNext += notches;
 
-        /// <summary>Pad controls by Input System path: buttonSouth, dpad/up, start, ...</summary>
-        public static void PressPad(string control) { PadUsed = true; Want.Add(control); }
-        public static void ReleasePad(string control) { PadUsed = true; Want.Remove(control); }
+        /// <summary>A pad control by Input System path (buttonSouth, dpad/up, start, ...), held for the next frame.</summary>
         public static void TapPad(string control) { PadUsed = true; Want.Add(control); Tapped.Add(control); }
-
-        public static void SetScreen(int w, int h) { Screen.width = w; Screen.height = h; }
 
         /// <summary>Releases all input (edges show at the next Begin).</summary>
         public static void Reset() { Want.Clear(); Tapped.Clear(); _scrollNext = 0; }
     }
 
-    /// <summary>One GUI draw call: Kind is Label, Box, Button or DrawTexture.</summary>
+    /// <summary>One GUI draw call: Kind is Label, Box or DrawTexture.</summary>
     public class GuiEntry
     {
         public string Kind;

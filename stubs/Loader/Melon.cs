@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace MelonLoader
 {
@@ -14,7 +12,7 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly)]
     public class MelonInfoAttribute : Attribute
     {
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
+        public MelonInfoAttribute(Type type, string name, string version, string author)
         { SystemType = type; Name = name; Version = version; Author = author; }
         public Type SystemType { get; }
         public string Name { get; }
@@ -37,15 +35,7 @@ namespace MelonLoader
     /// <summary>The loader's log: each line goes through StandIn.Log.</summary>
     public static class MelonLogger
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void Msg(string txt) => Write(Caller(Assembly.GetCallingAssembly()), "", txt);
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void Warning(string txt) => Write(Caller(Assembly.GetCallingAssembly()), "[WARNING] ", txt);
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void Error(string txt) => Write(Caller(Assembly.GetCallingAssembly()), "[ERROR] ", txt);
-
-        private static string Caller(Assembly a) => a.GetCustomAttribute<MelonInfoAttribute>()?.Name ?? "MelonLoader";
-        private static void Write(string name, string kind, string txt) => StandIn.Log.Write("[" + name + "] " + kind + txt);
+        internal static void Write(string name, string kind, string txt) => StandIn.Log.Write("[" + name + "] " + kind + txt);
 
         /// <summary>A mod's own logger: lines start with its name.</summary>
         public class Instance
@@ -53,10 +43,8 @@ namespace MelonLoader
             public Instance(string name) => Name = name;
             public string Name { get; }
             public void Msg(string txt) => Write(Name, "", txt);
-            public void Msg(object obj) => Write(Name, "", obj?.ToString());
             public void Warning(string txt) => Write(Name, "[WARNING] ", txt);
             public void Error(string txt) => Write(Name, "[ERROR] ", txt);
-            public void Error(string txt, Exception e) => Write(Name, "[ERROR] ", txt + "\n" + e);
         }
     }
 
@@ -92,13 +80,17 @@ namespace MelonLoader
             }
         }
 
+        /// <summary>A category's saved texts, made empty when it has none.</summary>
+        internal static Dictionary<string, string> Texts(string id)
+            => File.TryGetValue(id, out var t) ? t : File[id] = new Dictionary<string, string>();
+
         public static MelonPreferences_Category GetCategory(string identifier)
             => Categories.FirstOrDefault(c => c.Identifier == identifier);
 
         public static MelonPreferences_Category CreateCategory(string identifier, string display_name = null)
         {
             var c = GetCategory(identifier);
-            if (c == null) Categories.Add(c = new MelonPreferences_Category(identifier, display_name ?? identifier));
+            if (c == null) Categories.Add(c = new MelonPreferences_Category(identifier));
             return c;
         }
 
@@ -107,7 +99,7 @@ namespace MelonLoader
         {
             foreach (var c in Categories)
             {
-                if (!File.TryGetValue(c.Identifier, out var texts)) File[c.Identifier] = texts = new Dictionary<string, string>();
+                var texts = Texts(c.Identifier);
                 foreach (var e in c.Entries) texts[e.Identifier] = e.Text;
             }
             var sb = new System.Text.StringBuilder();
@@ -124,29 +116,21 @@ namespace MelonLoader
 
     public class MelonPreferences_Category
     {
-        internal MelonPreferences_Category(string id, string name) { Identifier = id; DisplayName = name; }
+        internal MelonPreferences_Category(string id) => Identifier = id;
         public string Identifier { get; }
-        public string DisplayName { get; }
         public List<MelonPreferences_Entry> Entries { get; } = new();
 
         /// <summary>An entry holding the saved value when the file has one, else the default.</summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null,
-            string description = null, bool is_hidden = false, bool dont_save_default = false)
+            string description = null, bool is_hidden = false)
         {
             if (Entries.FirstOrDefault(x => x.Identifier == identifier) is MelonPreferences_Entry<T> old) return old;
-            var e = new MelonPreferences_Entry<T>
-            {
-                Identifier = identifier, DisplayName = display_name ?? identifier, Description = description,
-                IsHidden = is_hidden, Category = this, DefaultValue = default_value, Value = default_value
-            };
+            var e = new MelonPreferences_Entry<T> { Identifier = identifier, Value = default_value };
             if (MelonPreferences.File.TryGetValue(Identifier, out var texts) && texts.TryGetValue(identifier, out var text))
                 e.Text = text;
             Entries.Add(e);
             return e;
         }
-
-        public MelonPreferences_Entry<T> GetEntry<T>(string identifier)
-            => Entries.FirstOrDefault(x => x.Identifier == identifier) as MelonPreferences_Entry<T>;
 
         public void SaveToFile(bool printmsg = true) => MelonPreferences.Save();
     }
@@ -154,10 +138,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal set; }
-        public string DisplayName { get; internal set; }
-        public string Description { get; internal set; }
-        public bool IsHidden { get; internal set; }
-        public MelonPreferences_Category Category { get; internal set; }
 
         /// <summary>The value as the file keeps it; setting it parses the text (a bad text is ignored).</summary>
         internal abstract string Text { get; set; }
@@ -166,7 +146,6 @@ namespace MelonLoader
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
         public T Value { get; set; }
-        public T DefaultValue { get; set; }
 
         internal override string Text
         {
@@ -186,51 +165,29 @@ namespace MelonLoader
         }
     }
 
-    /// <summary>Coroutines stepped once a frame (StandIn.Frame.AfterUpdate). A routine yields null to
-    /// wait a frame, a WaitForSeconds to wait that long, or another IEnumerator to run it first.</summary>
+    /// <summary>Coroutines stepped once a frame (StandIn.Frame.AfterUpdate); a routine yields null to wait a frame.</summary>
     public static class MelonCoroutines
     {
-        private static readonly List<Stack<object>> Running = new();
+        private static readonly List<IEnumerator> Running = new();
 
         /// <summary>Runs the routine up to its first yield now; the rest runs frame by frame.</summary>
         public static object Start(IEnumerator routine)
         {
-            var s = new Stack<object>();
-            s.Push(routine);
-            if (Step(s)) Running.Add(s);
-            return s;
+            if (Step(routine)) Running.Add(routine);
+            return routine;
         }
-
-        public static void Stop(object coroutineToken) => Running.Remove(coroutineToken as Stack<object>);
 
         internal static void StepAll()
         {
-            foreach (var s in Running.ToArray())
-                if (Running.Contains(s) && !Step(s)) Running.Remove(s);
+            foreach (var r in Running.ToArray())
+                if (!Step(r)) Running.Remove(r);
         }
 
-        // Advances one routine to its next frame-wait; false when it has ended.
-        private static bool Step(Stack<object> s)
+        // Advances one routine to its next yield; false when it has ended (or thrown, which is logged).
+        private static bool Step(IEnumerator r)
         {
-            while (s.Count > 0)
-            {
-                var top = s.Peek();
-                if (top is UnityEngine.WaitForSeconds w)
-                {
-                    if (UnityEngine.Time.time < w.Until) return true;
-                    s.Pop();
-                    continue;
-                }
-                var e = (IEnumerator)top;
-                bool more;
-                try { more = e.MoveNext(); }
-                catch (Exception ex) { MelonLogger.Error(ex.ToString()); return false; }
-                if (!more) { s.Pop(); continue; }
-                if (e.Current is UnityEngine.WaitForSeconds ws) { ws.Until = UnityEngine.Time.time + ws.Seconds; s.Push(ws); return true; }
-                if (e.Current is IEnumerator inner) { s.Push(inner); continue; }
-                return true;
-            }
-            return false;
+            try { return r.MoveNext(); }
+            catch (Exception ex) { MelonLogger.Write("MelonLoader", "[ERROR] ", ex.ToString()); return false; }
         }
     }
 }
@@ -259,22 +216,10 @@ namespace StandIn
         /// <summary>Sets an entry's value from text at once and writes the file.</summary>
         public static void Set(string category, string entry, string text)
         {
-            var File = MelonLoader.MelonPreferences.File;
-            if (!File.TryGetValue(category, out var texts)) File[category] = texts = new Dictionary<string, string>();
-            texts[entry] = text;
+            MelonLoader.MelonPreferences.Texts(category)[entry] = text;
             var e = MelonLoader.MelonPreferences.GetCategory(category)?.Entries.FirstOrDefault(x => x.Identifier == entry);
             if (e != null) e.Text = text;
             MelonLoader.MelonPreferences.Save();
-        }
-
-        /// <summary>Reads the file again into the entries already made.</summary>
-        public static void Reload()
-        {
-            MelonLoader.MelonPreferences.Saved = null;
-            foreach (var c in MelonLoader.MelonPreferences.Categories)
-                foreach (var e in c.Entries)
-                    if (MelonLoader.MelonPreferences.File.TryGetValue(c.Identifier, out var t) && t.TryGetValue(e.Identifier, out var v))
-                        e.Text = v;
         }
     }
 }
