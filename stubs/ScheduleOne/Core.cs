@@ -13,22 +13,16 @@ namespace Il2CppScheduleOne
     public class Registry : Singleton<Registry>
     {
         private readonly Dictionary<string, ItemDefinition> _byId = new(StringComparer.OrdinalIgnoreCase);
-        private readonly List<ItemDefinition> _all = new();
 
         public static T GetItem<T>(string id) where T : ItemDefinition =>
             Instance != null && id != null && Instance._byId.TryGetValue(id, out var d) ? d.TryCast<T>() : null;
 
         public static bool ItemExists(string id) => GetItem<ItemDefinition>(id) != null;
 
-        public Il2CppSystem.Collections.Generic.List<ItemDefinition> GetAllItems() => new(_all);
+        public Il2CppSystem.Collections.Generic.List<ItemDefinition> GetAllItems() => new(_byId.Values);
 
         /// <summary>A definition with an ID already known replaces the old one.</summary>
-        public void AddToRegistry(ItemDefinition def)
-        {
-            if (_byId.TryGetValue(def.ID, out var old)) _all.Remove(old);
-            _byId[def.ID] = def;
-            _all.Add(def);
-        }
+        public void AddToRegistry(ItemDefinition def) => _byId[def.ID] = def;
     }
 
     /// <summary>The game's bindings: left button fires, right button aims; nothing unless World.KeysFree.</summary>
@@ -77,7 +71,6 @@ namespace Il2CppScheduleOne.Persistence
     public class LoadManager : Singleton<LoadManager>
     {
         public bool IsGameLoaded { get; internal set; }
-        public int LoadedSlot { get; internal set; }
     }
 }
 
@@ -144,8 +137,8 @@ namespace Il2CppScheduleOne.Networking
     public class Lobby : Singleton<Lobby>
     {
         public ulong LobbyID { get; internal set; }
-        public ulong OwnerID { get; internal set; }
-        public bool IsHost => OwnerID == Il2CppSteamworks.SteamUser.GetSteamID().m_SteamID;
+        public bool IsHost =>
+            Il2CppSteamworks.SteamMatchmaking.GetLobbyOwner(new() { m_SteamID = LobbyID }).m_SteamID == Il2CppSteamworks.SteamUser.GetSteamID().m_SteamID;
         public bool IsInLobby => LobbyID != 0;
     }
 }

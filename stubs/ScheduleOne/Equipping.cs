@@ -179,7 +179,7 @@ namespace Il2CppScheduleOne.Equipping
 
 namespace Il2CppScheduleOne.Noise
 {
-    public enum ENoiseType { Generic, Footstep, Shotfire, Explosion }
+    public enum ENoiseType { Shotfire }
 
     public static class NoiseUtility
     {

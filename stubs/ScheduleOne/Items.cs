@@ -80,14 +80,11 @@ namespace Il2CppScheduleOne.ItemFramework
     {
         public ItemInstance ItemInstance { get; private set; }
         public int Quantity => ItemInstance?.Quantity ?? 0;
-        public IItemSlotOwner SlotOwner { get; private set; }
         public bool IsLocked { get; private set; }
-        public NetworkObject LockOwner { get; private set; }
-        public string LockReason { get; private set; }
         public bool IsAddLocked { get; set; }
-        public SlotFilter PlayerFilter { get; private set; }
 
-        public void SetSlotOwner(IItemSlotOwner owner) => SlotOwner = owner;
+        /// <summary>Nothing here asks a slot for its owner: the storage window uses the owner it was opened on.</summary>
+        public void SetSlotOwner(IItemSlotOwner owner) { }
         public void SetStoredItem(ItemInstance instance, bool _internal = false) => ItemInstance = instance;
         public void ClearStoredInstance(bool _internal = false) => ItemInstance = null;
         public void ChangeQuantity(int change, bool _internal = false) { if (ItemInstance != null) SetQuantity(Quantity + change); }
@@ -99,9 +96,10 @@ namespace Il2CppScheduleOne.ItemFramework
             else if (ItemInstance != null) ItemInstance.Quantity = quantity;
         }
 
-        public void ApplyLock(NetworkObject lockOwner, string lockReason, bool _internal = false) { IsLocked = true; LockOwner = lockOwner; LockReason = lockReason; }
-        public void RemoveLock(bool _internal = false) { IsLocked = false; LockOwner = null; LockReason = null; }
-        public void SetPlayerFilter(SlotFilter filter, bool _internal = false) => PlayerFilter = filter;
+        public void ApplyLock(NetworkObject lockOwner, string lockReason, bool _internal = false) => IsLocked = true;
+        public void RemoveLock(bool _internal = false) => IsLocked = false;
+        /// <summary>No slot here filters by the player's choice.</summary>
+        public void SetPlayerFilter(SlotFilter filter, bool _internal = false) { }
 
         /// <summary>No slot here has hard filters.</summary>
         public bool DoesItemMatchHardFilters(ItemInstance item) => true;

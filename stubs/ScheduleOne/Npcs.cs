@@ -242,7 +242,7 @@ namespace Il2CppScheduleOne.AvatarFramework
         internal Transform Hand;
         internal AvatarEquippable Equipped;
         internal bool MeshesVisible = true;
-        internal readonly List<(Transform Bone, Quaternion Pose)> Rest = new();
+        internal readonly List<Transform> Bones = new();
 
         /// <summary>Loads the equippable at assetPath into the hand (an empty path clears it); null when there is none.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -268,11 +268,11 @@ namespace Il2CppScheduleOne.AvatarFramework
             GetComponent<Animator>().enabled = !on;
         }
 
-        /// <summary>The animator's pass: bones back to their pose while it runs.</summary>
+        /// <summary>The animator's pass: bones back to their pose (unturned) while it runs.</summary>
         internal void Animate()
         {
             if (!GetComponent<Animator>().enabled) return;
-            foreach (var (bone, rest) in Rest) bone.localRotation = rest;
+            foreach (var bone in Bones) bone.localRotation = Quaternion.identity;
         }
     }
 

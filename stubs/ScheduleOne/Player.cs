@@ -63,7 +63,6 @@ namespace Il2CppScheduleOne.PlayerScripts
         public ItemSlot equippedSlot { get; private set; }
         /// <summary>The live equippable made for the held item, null when none.</summary>
         public Equippable equippable { get; private set; }
-        private int _index = -1;
         private ItemInstance _held;
 
         public PlayerInventory() { for (var i = 0; i < 8; i++) hotbarSlots.Add(new ItemSlot()); }
@@ -103,12 +102,10 @@ namespace Il2CppScheduleOne.PlayerScripts
         /// <summary>Holds hotbar slot hotbarIndex (0-based); -1, or the held index again, puts it away.</summary>
         public void Equip(int hotbarIndex)
         {
-            var same = hotbarIndex == _index;
+            var same = equippedSlot != null && hotbarSlots.IndexOf(equippedSlot) == hotbarIndex;
             Drop();
             equippedSlot = null;
-            _index = -1;
             if (same || hotbarIndex < 0 || hotbarIndex >= hotbarSlots.Count) return;
-            _index = hotbarIndex;
             equippedSlot = hotbarSlots[hotbarIndex];
             Hold();
         }

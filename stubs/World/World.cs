@@ -161,9 +161,7 @@ namespace StandIn
                 money.cashBalance = j.GetProperty("Cash").GetSingle();
                 if (ItemSet.TryDeserialize(j.GetProperty("Inventory").GetString(), out var set)) set.LoadTo(Pockets.hotbarSlots);
             }
-            var lm = Singleton<LoadManager>.Instance;
-            lm.LoadedSlot = slot;
-            lm.IsGameLoaded = true;
+            Singleton<LoadManager>.Instance.IsGameLoaded = true;
             FreeCursor(false);
             Log.Write($"[Game] Loaded SaveGame_{slot}.");
         }
@@ -185,9 +183,7 @@ namespace StandIn
             if (!Loaded) return;
             Singleton<StorageMenu>.Instance.Close();
             Scene.Unload();
-            var lm = Singleton<LoadManager>.Instance;
-            lm.IsGameLoaded = false;
-            lm.LoadedSlot = 0;
+            Singleton<LoadManager>.Instance.IsGameLoaded = false;
             Singleton<SaveManager>.Instance.SaveFolder = null;
             FreeCursor(true);
             Log.Write("[Game] Left to the main menu.");
@@ -263,7 +259,7 @@ namespace StandIn
                 var t = new GameObject(name).transform;
                 t.SetParent(parent, false);
                 t.localPosition = new Vector3(x, y, 0f);
-                av.Rest.Add((t, Quaternion.identity));
+                av.Bones.Add(t);
                 return t;
             }
             var chest = Bone("Chest", Bone("Spine", Bone("Hips", g.transform, 0f, 1f), 0f, 0.1f), 0f, 0.25f);
@@ -377,7 +373,7 @@ namespace StandIn
             if (!Loaded) return NoGame;
             if (n < 0 || n > 8) return "Hotbar slots are 1 to 8 (0 puts away).";
             var inv = Pockets;
-            if (n == 0) { if (inv.equippedSlot != null) inv.Equip(-1); }
+            if (n == 0) inv.Equip(-1);
             else if (inv.equippedSlot != inv.hotbarSlots[n - 1]) inv.Equip(n - 1);
             return inv.equippedSlot == null ? "Hands empty." : $"Holding slot {n}: {Show(inv.equippedSlot)}.";
         }
@@ -457,7 +453,6 @@ namespace StandIn
                 lobby = Singleton<Lobby>.Instance = g.AddComponent<Lobby>();
             }
             lobby.LobbyID = id;
-            lobby.OwnerID = owner;
             Il2CppSteamworks.SteamMatchmaking.Owners[id] = owner;
             return $"In lobby {id}, owned by {owner} ({(lobby.IsHost ? "host" : "guest")}).";
         }
