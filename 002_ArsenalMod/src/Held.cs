@@ -47,11 +47,13 @@ namespace ArsenalMod
         {
             Equippable_RangedWeapon w = null;
             string id = null;
+            GunSpec g = null;
             try
             {
                 var inv = PlayerSingleton<PlayerInventory>.Instance;
                 id = inv != null ? inv.equippedSlot?.ItemInstance?.ID : null;
-                if (id != null && Guns.Get(id) != null && inv.equippable != null) w = inv.equippable.TryCast<Equippable_RangedWeapon>();
+                g = Guns.Get(id);
+                if (g != null && inv.equippable != null) w = inv.equippable.TryCast<Equippable_RangedWeapon>();
             }
             catch { }
             if (w == null) { if (_ptr != IntPtr.Zero) Drop(); return; }
@@ -59,7 +61,7 @@ namespace ArsenalMod
             if (w.Pointer != _ptr)
             {
                 Drop();
-                HeldId = id; Spec = Guns.Get(id); Weapon = w; _ptr = w.Pointer;
+                HeldId = id; Spec = g; Weapon = w; _ptr = w.Pointer;
                 _model = ArsModels.Find(w.transform, "AR_Model");
             }
             // A new gun (version -1) or a changed loadout is applied to the weapon.

@@ -153,7 +153,8 @@ internal static class FortifyApi {
         return Mats[name] = m;
     }
 
-    private static Material Make(string name, Color color, string shader, string fallback) {
+    /// <summary>A new material of the shader (or the fallback), coloured.</summary>
+    internal static Material Make(string name, Color color, string shader, string fallback) {
         var m = new Material(Shader.Find(shader) ?? Shader.Find(fallback)) { name = name, hideFlags = HideFlags.DontUnloadUnusedAsset };
         m.color = color;
         if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", color);

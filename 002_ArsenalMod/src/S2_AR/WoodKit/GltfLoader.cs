@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using S2_AR.ElleFen;
 using UnityEngine;
 
 /// <summary>
@@ -131,27 +132,19 @@ internal static class GltfLoader {
     }
 
     private static Material Mat(JsonElement m) {
-        var mat = Default(Str(m, "name") ?? "Material");
-        if (m.TryGetProperty("pbrMetallicRoughness", out var pbr)) {
-            float[] c = Floats(pbr, "baseColorFactor");
-            if (c?.Length == 4) {
-                // The linear factor as it is; the mod converts it once.
-                var col = new Color(c[0], c[1], c[2], c[3]);
-                mat.color = col;
-                if (mat.HasProperty("_BaseColor")) mat.SetColor("_BaseColor", col);
-            }
-        }
-        return mat;
+        float[] c = m.TryGetProperty("pbrMetallicRoughness", out var pbr) ? Floats(pbr, "baseColorFactor") : null;
+        // The linear factor as it is; the mod converts it once.
+        return Lit(Str(m, "name") ?? "Material", c?.Length == 4 ? new Color(c[0], c[1], c[2], c[3]) : Color.white);
     }
 
     private static Material _default;
 
-    private static Material Default(string name = null) {
-        if (name == null && _default != null) return _default;
-        var mat = new Material(Shader.Find("Universal Render Pipeline/Lit") ?? Shader.Find("Standard")) { name = name ?? "Default" };
-        if (name == null) _default = mat;
-        return mat;
+    private static Material Default() {
+        if (_default == null) _default = Lit("Default", Color.white);
+        return _default;
     }
+
+    private static Material Lit(string name, Color color) => FortifyApi.Make(name, color, "Universal Render Pipeline/Lit", "Standard");
 
     private static IEnumerable<JsonElement> Arr(JsonElement e, string name) {
         if (e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var a) && a.ValueKind == JsonValueKind.Array)

@@ -9,11 +9,20 @@ using UnityEngine.InputSystem.Controls;
 /// They ignore the game's typing flag, so a mod window can read them while it holds the keys.</summary>
 internal static class InputUtil {
     public static bool RawDown(KeyCode key) {
-        try { return Input.GetKeyDown(key); } catch { return false; }
+        try { return Input.GetKeyDown(key); } catch { }
+        try { var k = KeyOf(key); return k != null && k.wasPressedThisFrame; } catch { return false; }
     }
 
     internal static bool RawHeld(KeyCode key) {
-        try { return Input.GetKey(key); } catch { return false; }
+        try { return Input.GetKey(key); } catch { }
+        try { var k = KeyOf(key); return k != null && k.isPressed; } catch { return false; }
+    }
+
+    /// <summary>The Input System's key for a KeyCode: the number row is DigitN, and Control is Ctrl.</summary>
+    private static ButtonControl KeyOf(KeyCode key) {
+        var kb = Keyboard.current;
+        string n = key.ToString().Replace("Alpha", "Digit").Replace("Control", "Ctrl").Replace("Return", "Enter");
+        return kb != null && Enum.TryParse(n, true, out Key k) ? kb[k] : null;
     }
 
     /// <summary>The button went down this frame (0 left, 1 right).</summary>

@@ -88,18 +88,17 @@ internal static class Catalog {
 internal static class Registration {
     /// <summary>True once every catalog item is in the game's registry.</summary>
     public static bool Registered { get; private set; }
-    private static GameObject _holder;
 
-    /// <summary>Registers the catalog once, when the registry exists; true when done.</summary>
+    /// <summary>Registers the catalog if the registry exists; true when done. Host calls it until then.</summary>
     internal static bool Run() {
-        if (Registered || !Singleton<Registry>.InstanceExists) return Registered;
+        if (!Singleton<Registry>.InstanceExists) return false;
         float mult = 1f;
         try { if (Kit.PriceMultiplier != null) mult = Kit.PriceMultiplier(); } catch { }
         // The equippables live under an inactive holder: they never show, but the copies the game
         // makes when an item is held are active.
-        _holder = new GameObject(Host.Prefix + "Equippables");
-        _holder.SetActive(false);
-        UnityEngine.Object.DontDestroyOnLoad(_holder);
+        var holder = new GameObject(Host.Prefix + "Equippables");
+        holder.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(holder);
         foreach (var s in Catalog.All) {
             try {
                 var def = ScriptableObject.CreateInstance<StorableItemDefinition>();
@@ -111,7 +110,7 @@ internal static class Registration {
                 def.BasePurchasePrice = s.Price * mult;
                 def.Icon = Icon(s);
                 var eq = new GameObject(s.Id + "_Equippable");
-                eq.transform.SetParent(_holder.transform, false);
+                eq.transform.SetParent(holder.transform, false);
                 def.Equippable = eq.AddComponent<Equippable>();
                 Registry.Instance.AddToRegistry(def);
             } catch (Exception e) { Kit.Log?.Warning($"{s.Name} couldn't be registered: {e.Message}"); }
