@@ -10,38 +10,28 @@ using Il2CppScheduleOne.PlayerScripts;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static Play;
 
 public class ArsenalRackAndHeldTests
 {
-    private static string Run(params string[] c) => Play.Run(c);
-
-    /// <summary>Clicks the middle of the nth text on screen that reads exactly `label`.</summary>
+    /// <summary>Taps `label` (see Play.Tap) and lets three frames pass.</summary>
     private static void Tap(string label, int nth = 0)
     {
-        var m = Regex.Matches(Play.Screen(), @"^\w+ \[(\d+) (\d+) (\d+) (\d+)\] " + Regex.Escape(label) + "$", RegexOptions.Multiline)[nth];
-        int N(int g) => int.Parse(m.Groups[g].Value);
-        Run($"click {N(1) + N(3) / 2} {N(2) + N(4) / 2}", "frames 3");
+        Play.Tap(label, nth);
+        Run("frames 3");
     }
 
     /// <summary>At Stan's Arsenal's Workshop tab (the first gun listed is chosen): taps `label` `times` times.</summary>
     private static void Workshop(string label, int times = 1, int nth = 0)
     {
-        Run("goto 1 0 2", "lookat ar_StansArsenal", "key E", "frames 3");
-        Tap("Workshop");
+        Shop("Workshop");
         for (int i = 0; i < times; i++) Tap(label, nth);
         Run("key Escape", "frames 5");
     }
 
-    private static void PlaceRack(int hotbar) => Run($"equip {hotbar}", "goto 0 0 3", "lookat WarehouseWall", "click 960 540", "frames 3", "equip 0");
-
     private static Equippable_RangedWeapon Weapon() => (Equippable_RangedWeapon)PlayerSingleton<PlayerInventory>.Instance.equippable;
 
-    private static Transform Find(Transform t, string name) =>
-        t.name == name ? t : Enumerable.Range(0, t.childCount).Select(i => Find(t.GetChild(i), name)).FirstOrDefault(f => f != null);
-
     private static Transform[] RackGuns() => Object.FindObjectsOfType<Transform>().Where(t => t.name == "ar_RackGun").ToArray();
-
-    private static string SaveData(int slot) => File.ReadAllText(Path.Combine(Play.UserData, "Saves", "SaveGame_" + slot, "Arsenal.json"));
 
     [Fact]
     public void GunRackHangsHandgunsStandsLongGunsAndFitsPartsAtItsBench()
@@ -92,7 +82,7 @@ public class ArsenalRackAndHeldTests
         Assert.Contains("1: Snub Nose", Run("key E", "storage"));
         Run("storage-take 1 2", "key Escape", "frames 3");
         // Empty, but no room in the pockets: it stays.
-        foreach (var id in new[] { "grandfatherclock", "weed", "meth", "cocaine", "shrooms", "heroin", "m1911" }) Run($"give {id} 1");
+        FillPockets();
         Run("rmb down", "wait 1", "rmb up");
         Assert.Contains("active True", Run("find ar_rack"));
         Assert.DoesNotContain("Gun Rack", Run("inv"));
@@ -244,8 +234,8 @@ public class ArsenalRackAndHeldTests
         Assert.Contains("WORKBENCH", Play.Screen());
         Run("menu");
         Assert.DoesNotContain("WORKBENCH", Play.Screen());
-        Run("load 48", "frames 60", "goto 1 0 2", "lookat ar_StansArsenal", "key E", "frames 3");
-        Tap("Workshop");
+        Run("load 48", "frames 60");
+        Shop("Workshop");
         Assert.Contains("You don't have any Arsenal guns on you or on your racks yet.", Play.Screen());
         Run("key Escape", "frames 5", "give ar_compact9 1", "key 1");
         Assert.Contains("1*: Compact 9", Run("inv"));

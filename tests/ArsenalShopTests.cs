@@ -3,7 +3,6 @@
 extern alias Arsenal;
 using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Il2CppScheduleOne;
@@ -15,41 +14,14 @@ using Il2CppScheduleOne.PlayerScripts;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static Play;
 using Api = Arsenal::ArsenalMod.ArsenalApi;
 
 public class ArsenalShopTests
 {
-    private static string Run(params string[] c) => Play.Run(c);
-
-    /// <summary>Clicks the middle of the nth text on screen that reads exactly `label`.</summary>
-    private static void Tap(string label, int nth = 0)
-    {
-        var all = Regex.Matches(Play.Screen(), @"^\w+ \[(\d+) (\d+) (\d+) (\d+)\] " + Regex.Escape(label) + "$", RegexOptions.Multiline);
-        Assert.True(all.Count > nth, "not on screen: " + label);
-        int N(int g) => int.Parse(all[nth].Groups[g].Value);
-        Run($"click {N(1) + N(3) / 2} {N(2) + N(4) / 2}");
-    }
-
-    /// <summary>Walks up to Stan's display and opens the shop, on the given tab.</summary>
-    private static void Shop(string tab = "Guns")
-    {
-        Run("goto 1.2 0 2", "lookat ar_StansArsenal", "key E");
-        Assert.Contains("] STAN'S ARSENAL", Play.Screen());
-        if (tab != "Guns") Tap(tab);
-    }
-
     private static void Close() => Run("key Escape", "frames 3");
 
     private static string Toast() => Regex.Match(Play.Screen(), @"^Label \[\d+ 979 \d+ \d+\] (.*)$", RegexOptions.Multiline).Groups[1].Value;
-
-    private static void FillPockets(int leaveFree)
-    {
-        foreach (var id in new[] { "weed", "meth", "cocaine", "shrooms", "heroin", "grandfatherclock", "m1911mag", "revolvercylinder" })
-            if (Run("inv").Split('\n').Count(l => l.EndsWith(": empty")) > leaveFree) Run($"give {id} 1");
-    }
-
-    private static Transform Find(Transform t, string name) =>
-        t.name == name ? t : Enumerable.Range(0, t.childCount).Select(i => Find(t.GetChild(i), name)).FirstOrDefault(f => f != null);
 
     /// <summary>The model the shop's turnable picture shows.</summary>
     private static Transform Pictured()
@@ -93,11 +65,11 @@ public class ArsenalShopTests
             Assert.NotNull(Find(w.transform, "AR_Model"));
             Assert.False(w.transform.Find("Body").GetComponent<Renderer>().enabled);   // the donor's mesh is hidden
         }
-        Assert.Equal(("Buckshot Shells", 5f, 40), (Registry.GetItem<StorableItemDefinition>("ar_sawedoff_ammo").Name,
-            Registry.GetItem<StorableItemDefinition>("ar_sawedoff_ammo").BasePurchasePrice, Registry.GetItem<StorableItemDefinition>("ar_sawedoff_ammo").StackLimit));
+        var shells = Registry.GetItem<StorableItemDefinition>("ar_sawedoff_ammo");
+        Assert.Equal(("Buckshot Shells", 5f, 40), (shells.Name, shells.BasePurchasePrice, shells.StackLimit));
         var donor = Registry.GetItem<IntegerItemDefinition>("m1911");
-        Assert.Equal(("M1911", 1000f, 40f, "m1911mag"), (donor.Name, donor.BasePurchasePrice,
-            donor.Equippable.GetComponent<Equippable_RangedWeapon>().Damage, donor.Equippable.GetComponent<Equippable_RangedWeapon>().Magazine.ID));
+        var dw = donor.Equippable.GetComponent<Equippable_RangedWeapon>();
+        Assert.Equal(("M1911", 1000f, 40f, "m1911mag"), (donor.Name, donor.BasePurchasePrice, dw.Damage, dw.Magazine.ID));
 
         // As the player holds one: the sawed-off fires ten pellets and shows its own model.
         Run("give ar_sawedoff 1", "equip 1");
@@ -284,8 +256,9 @@ public class ArsenalShopTests
     public void PaintIsBoughtOncePerGunAndShowsInPictureHandAndRack()
     {
         Play.Load(35, 120);
-        Run("cash 3000", "give ar_rack 1", "give ar_compact9 1", "equip 1", "goto 0 0 3", "lookat WarehouseWall", "click 960 540", "frames 3",
-            "equip 0", "lookat ar_rack", "key E", "storage-put 2 1", "key Escape", "frames 3");
+        Run("cash 3000", "give ar_rack 1", "give ar_compact9 1");
+        PlaceRack(1);
+        Run("lookat ar_rack", "key E", "storage-put 2 1", "key Escape", "frames 3");
         Shop("Workshop");
         Assert.Contains("] Compact 9", Play.Screen());                   // owned on the rack
         Tap("Cherry Red");
@@ -314,7 +287,7 @@ public class ArsenalShopTests
         Tap("Blackout");
         Close();
         Run("save");
-        Assert.Contains("ar_compact9||1|0|0|0|blackout|", File.ReadAllText(Path.Combine(Play.UserData, "Saves", "SaveGame_36", "Arsenal.json")));
+        Assert.Contains("ar_compact9||1|0|0|0|blackout|", SaveData(36));
         Shop("Workshop");
         Tap("Take off");                                                 // not saved: gone after the reload
         Close();

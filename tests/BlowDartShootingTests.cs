@@ -9,15 +9,13 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Product;
-using StandIn;
 using UnityEngine;
 using Xunit;
+using static Play;
 using Object = UnityEngine.Object;
 
 public class BlowDartShootingTests
 {
-    static string Npc(string name) => Play.Run("npcs").Split('\n').First(l => l.StartsWith(name + " "));
-
     static NPC Person(string name) => Object.FindObjectsOfType<NPC>().First(n => n.name == name);
 
     static float Fov => PlayerSingleton<PlayerCamera>.Instance.Camera.fieldOfView;
@@ -44,10 +42,7 @@ public class BlowDartShootingTests
         foreach (var p in parts)
         {
             Play.Run("give " + p + " 1", "frames 1");
-            var e = GuiLog.Entries.Where(g => !string.IsNullOrEmpty(g.Text)).ToList();
-            var row = e.First(g => g.Text.StartsWith(Row[p])).Rect.y;
-            var b = e.First(g => g.Text == "Attach (1)" && g.Rect.y >= row && g.Rect.y < row + 70).Rect;
-            Play.Run($"click {b.center.x:0} {b.center.y:0}");
+            Play.Click(Row[p], "Attach (1)");
         }
         Play.Run("key G", "frames 4");
     }
@@ -59,6 +54,16 @@ public class BlowDartShootingTests
     };
 
     static string Shoot(string who) => Play.Run("lookat " + who, "click 960 540");
+
+    /// <summary>Follows the dart for two 0.1 s steps: its speed (m/s) and fall (m/s²); returns the three places.</summary>
+    static List<Vector3> Flies(Transform dart, float speed, float fall)
+    {
+        var p = new List<Vector3>();
+        for (int i = 0; i < 3; i++) { p.Add(dart.position); Play.Run("frames 6"); }
+        Assert.Equal(speed, (p[1] - p[0]).magnitude / 0.1f, 0);
+        Assert.Equal(fall, (p[2].y - 2 * p[1].y + p[0].y) / 0.01f, 1);
+        return p;
+    }
 
     [Fact]
     public void HoldingShowsTheModelWithItsPartsAndTheHud()
@@ -157,10 +162,7 @@ public class BlowDartShootingTests
         Assert.Contains("Weed (weed) x1", Play.Run("inv"));
         // In flight: 44 m/s, falling at 2.6 m/s².
         var dart = Assert.Single(Loose());
-        var p = new List<Vector3>();
-        for (int i = 0; i < 3; i++) { p.Add(dart.position); Play.Run("frames 6"); }
-        Assert.Equal(44f, (p[1] - p[0]).magnitude / 0.1f, 0);
-        Assert.Equal(-2.6f, (p[2].y - 2 * p[1].y + p[0].y) / 0.01f, 1);
+        Flies(dart, 44f, -2.6f);
         // It sticks in the wall.
         Play.Run("wait 0.5");
         Assert.Equal(5.97f, dart.position.z, 2);
@@ -202,11 +204,7 @@ public class BlowDartShootingTests
         // The scope: faster (62 m/s) and flatter (1.2 m/s²), and aimed, dead on.
         Fit("ar_scope");
         Play.Run("wait 2", "rmb down", "frames 30", "click 960 540", "frames 1");
-        var dart = Loose().OrderBy(d => d.position.z).First();
-        var p = new List<Vector3>();
-        for (int i = 0; i < 3; i++) { p.Add(dart.position); Play.Run("frames 6"); }
-        Assert.Equal(62f, (p[1] - p[0]).magnitude / 0.1f, 0);
-        Assert.Equal(-1.2f, (p[2].y - 2 * p[1].y + p[0].y) / 0.01f, 1);
+        var p = Flies(Loose().OrderBy(d => d.position.z).First(), 62f, -1.2f);
         Assert.InRange(p[1].x, 4.99f, 5.01f);
         Play.Run("rmb up", "wait 2");
         // Out of darts: the shot is refused and the dose kept.

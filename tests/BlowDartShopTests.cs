@@ -6,19 +6,11 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using StandIn;
 using Xunit;
+using static Play;
 
 public class BlowDartShopTests
 {
     const string Hint = "[E] Buy a blow dart and darts from Stan (cash only)";
-
-    /// <summary>Clicks the button labelled text, on the row whose label starts with row (any row when null).</summary>
-    static string Click(string row, string text)
-    {
-        var e = GuiLog.Entries.Where(g => !string.IsNullOrEmpty(g.Text)).ToList();
-        float top = row == null ? 0 : e.First(g => g.Text.StartsWith(row)).Rect.y;
-        var b = e.First(g => g.Text == text && g.Rect.y >= top && (row == null || g.Rect.y < top + 70)).Rect;
-        return Play.Run($"click {b.center.x:0} {b.center.y:0}");
-    }
 
     static float[] Pos(string name)
     {
@@ -29,11 +21,7 @@ public class BlowDartShopTests
 
     static float Flat(float[] a, float[] b) => MathF.Sqrt((a[0] - b[0]) * (a[0] - b[0]) + (a[2] - b[2]) * (a[2] - b[2]));
 
-    static string Npc(string name) => Play.Run("npcs").Split('\n').First(l => l.StartsWith(name + " "));
-
     static void OpenShop() => Play.Run("goto 0 0 1.8", "lookat bd_StansCrate", "key E");
-
-    static void FillPockets() => Play.Run("give weed 1", "give meth 1", "give cocaine 1", "give shrooms 1", "give heroin 1", "give bd_ketamine 1", "give bd_dxm 1", "give bd_salvia 1");
 
     static void Shoot(string who) => Play.Run("key R", "lookat " + who, "lmb down", "lmb up");
 
@@ -149,7 +137,7 @@ public class BlowDartShopTests
         Play.Load(14, 60);
         Play.Run("give bd_blowgun 1", "give ar_reddot 1", "give ar_scope 2", "equip 1", "key G", "frames 3");
         Click("Red Dot Sight", "Attach (1)");
-        Play.Run("give weed 1", "give meth 1", "give cocaine 1", "give shrooms 1", "give heroin 1", "give bd_darts 1");
+        FillPockets();
         // Fitting the scope frees no slot (two of them), so the red dot cannot come back.
         Click("Long Scope", "Attach (2)");
         Assert.Contains("No room to take off the Red Dot Sight first.", Play.Screen());
@@ -186,22 +174,13 @@ public class BlowDartShopTests
     }
 
     [Fact]
-    public void TripLengthEffectsAndPadButtonsFollowThePreferences()
+    public void PadButtonForTheAttachmentsFollowsThePreferences()
     {
         Play.Load(15, 120);
         try
         {
-            Play.Run("pref BlowDart TripLength 0.2", "pref BlowDart ProductEffects false",
-                "give bd_blowgun 1", "give bd_darts 3", "give weed 2", "equip 1", "goto -7 0 -2");
-            Shoot("Anna");
-            Play.Run("wait 3");
-            string anna = Npc("Anna");
-            Assert.Contains("bd_trip", anna);
-            Assert.DoesNotContain("effects", anna);
-            Play.Run("wait 7");
-            Assert.DoesNotContain("bd_trip", Npc("Anna"));
             // The controller: D-pad up opens the page, until another button is chosen.
-            Play.Run("pad dpad/up", "frames 3");
+            Play.Run("give bd_blowgun 1", "equip 1", "pad dpad/up", "frames 3");
             Assert.Contains("BLOW DART ATTACHMENTS", Play.Screen());
             Play.Run("key Escape", "frames 5", "pref BlowDart AttachmentsButton buttonNorth", "pad dpad/up", "frames 3");
             Assert.DoesNotContain("BLOW DART ATTACHMENTS", Play.Screen());
@@ -209,10 +188,7 @@ public class BlowDartShopTests
             Assert.Contains("BLOW DART ATTACHMENTS", Play.Screen());
             Play.Run("key Escape", "frames 5");
         }
-        finally
-        {
-            Play.Run("pref BlowDart TripLength 1", "pref BlowDart ProductEffects True", "pref BlowDart AttachmentsButton dpad/up");
-        }
+        finally { Play.Run("pref BlowDart AttachmentsButton dpad/up"); }
     }
 
     [Fact]

@@ -4,7 +4,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using StandIn;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -33,6 +35,52 @@ internal static class Play
     public static string LogSince(int from) => string.Join("\n", Log.Lines.Skip(from));
 
     public static string Screen() => Sim.Run("screen");
+
+    /// <summary>Clicks the middle of the nth text on screen that reads exactly `label`.</summary>
+    public static void Tap(string label, int nth = 0)
+    {
+        var all = Regex.Matches(Screen(), @"^\w+ \[(\d+) (\d+) (\d+) (\d+)\] " + Regex.Escape(label) + "$", RegexOptions.Multiline);
+        Assert.True(all.Count > nth, "not on screen: " + label);
+        int N(int g) => int.Parse(all[nth].Groups[g].Value);
+        Run($"click {N(1) + N(3) / 2} {N(2) + N(4) / 2}");
+    }
+
+    /// <summary>Clicks the button labelled text, on the row whose label starts with row (any row when null).</summary>
+    public static string Click(string row, string text)
+    {
+        var e = GuiLog.Entries.Where(g => !string.IsNullOrEmpty(g.Text)).ToList();
+        float top = row == null ? 0 : e.First(g => g.Text.StartsWith(row)).Rect.y;
+        var b = e.First(g => g.Text == text && g.Rect.y >= top && (row == null || g.Rect.y < top + 70)).Rect;
+        return Run($"click {b.center.x:0} {b.center.y:0}");
+    }
+
+    /// <summary>Walks up to Stan's Arsenal display and opens the shop, on the given tab.</summary>
+    public static void Shop(string tab = "Guns")
+    {
+        Run("goto 1.2 0 2", "lookat ar_StansArsenal", "key E");
+        Assert.Contains("] STAN'S ARSENAL", Screen());
+        if (tab != "Guns") Tap(tab);
+    }
+
+    /// <summary>Puts the gun rack held in the given hotbar slot on the warehouse wall.</summary>
+    public static void PlaceRack(int hotbar) => Run($"equip {hotbar}", "goto 0 0 3", "lookat WarehouseWall", "click 960 540", "frames 3", "equip 0");
+
+    /// <summary>Gives one of an item at a time until only `leaveFree` hotbar slots are empty.</summary>
+    public static void FillPockets(int leaveFree = 0)
+    {
+        foreach (var id in new[] { "weed", "meth", "cocaine", "shrooms", "heroin", "grandfatherclock", "m1911mag", "revolvercylinder" })
+            if (Run("inv").Split('\n').Count(l => l.EndsWith(": empty")) > leaveFree) Run($"give {id} 1");
+    }
+
+    /// <summary>The `npcs` line of the named person.</summary>
+    public static string Npc(string name) => Run("npcs").Split('\n').First(l => l.StartsWith(name + " "));
+
+    /// <summary>The first of t and its descendants (depth first) with the given name.</summary>
+    public static Transform Find(Transform t, string name) =>
+        t.name == name ? t : Enumerable.Range(0, t.childCount).Select(i => Find(t.GetChild(i), name)).FirstOrDefault(f => f != null);
+
+    /// <summary>Arsenal's record in the slot's save folder.</summary>
+    public static string SaveData(int slot) => File.ReadAllText(Path.Combine(UserData, "Saves", "SaveGame_" + slot, "Arsenal.json"));
 
     /// <summary>Starts the stand-in game as its own process, as a player does, with the given user-data
     /// folder (a new one when null), types the commands and returns all it printed.</summary>
