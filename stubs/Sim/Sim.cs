@@ -80,9 +80,10 @@ public static class Sim {
         Vector3 V(int i) => new Vector3(F(i), F(i + 1), F(i + 2));
         string Then(int frames, string text = "") { Frames(frames); return text; }
         switch (w[0].ToLowerInvariant()) {
-            case "load": World.Load(I(1)); return Then(1, "Loaded save " + I(1) + ".");
-            case "save": World.Save(); return Then(1, "Saved.");
-            case "menu": World.Leave(); return Then(1, "Back at the main menu.");
+            // The game logs what these did.
+            case "load": World.Load(I(1)); return Then(1);
+            case "save": World.Save(); return Then(1);
+            case "menu": World.Leave(); return Then(1);
             case "frames": return Then(I(1));
             case "wait": return Then(Mathf.CeilToInt(F(1) / Dt));
             case "key": Frame.Tap(Key(Arg(1))); return Then(2);
