@@ -148,11 +148,21 @@ public class ArsenalRackAndHeldTests
         Play.Load(44, 120);
         Run("cash 5000", "give ar_compact9 1");
         Workshop("Buy & fit $600");
+        LinesUp("Att_RedDot");
+        // A long gun through its scope.
+        Run("menu", "load 44", "frames 120", "cash 5000", "give ar_marksman 1");
+        Workshop("Buy & fit $1,500");
+        LinesUp("Att_Scope");
+    }
+
+    /// <summary>Aims the held gun: the optic's lens is on the line of sight, and the arms go back on release.</summary>
+    private static void LinesUp(string optic)
+    {
         Run("equip 1", "goto 3 0 3", "look 3 2 6");
         var arms = Singleton<ViewmodelAvatar>.Instance.transform;
         var pose = (arms.localPosition, arms.localRotation);
         Run("rmb down", "wait 0.5");
-        var lens = Find(Find(Weapon().transform, "Att_RedDot"), "ar_lens").GetComponentInChildren<MeshFilter>();
+        var lens = Find(Find(Weapon().transform, optic), "ar_lens").GetComponentInChildren<MeshFilter>();
         var v = PlayerSingleton<PlayerCamera>.Instance.Camera.WorldToViewportPoint(lens.transform.TransformPoint(lens.sharedMesh.bounds.center));
         Assert.InRange(v.x, 0.499f, 0.501f);
         Assert.InRange(v.y, 0.499f, 0.501f);
@@ -234,6 +244,7 @@ public class ArsenalRackAndHeldTests
         Assert.Contains("WORKBENCH", Play.Screen());
         Run("menu");
         Assert.DoesNotContain("WORKBENCH", Play.Screen());
+        Assert.True(Cursor.lockState == CursorLockMode.None && Cursor.visible);
         Run("load 48", "frames 60");
         Shop("Workshop");
         Assert.Contains("You don't have any Arsenal guns on you or on your racks yet.", Play.Screen());

@@ -276,12 +276,12 @@ public class BlowDartShootingTests
     {
         Play.Load(26);
         Armed("weed 3", "shrooms 2");
-        With("TripLength", "0.2", "1", () =>
+        With("TripLength", "0", "1", () =>
         {
             Shoot("Stan");
             Play.Run("wait 3", "click 960 540", "frames 10");
             Assert.Contains("says \"Oh no... MORE?\"", Npc("Stan"));
-            // Ends 3 s (15 s × 0.2) later than the 8.8 s it had.
+            // Ends 3 s (15 s × 0.2, the least a trip's length is scaled by) later than the 8.8 s it had.
             Play.Run("wait 7.5");
             Assert.Contains("bd_trip=0.18", Npc("Stan"));
             Play.Run("key R", "click 960 540", "frames 10");

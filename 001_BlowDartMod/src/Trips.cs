@@ -255,9 +255,10 @@ internal static class Trips
             // Same drug again? Top up the time. A different drug replaces the old one.
             if (existing.Kind == kind)
             {
-                // A repeat dart adds 15 s (scaled) but never sets End more than 150 s (scaled)
-                // past now. With a multiplier of 1 and 40 s left, End moves to 55 s from now.
-                existing.End = Mathf.Min(existing.End + 15f * LengthMult, Time.time + 150f * LengthMult);
+                // A repeat dart adds 15 s (scaled as Duration is) but never sets End more than 150 s
+                // (scaled) past now. With a multiplier of 1 and 40 s left, End moves to 55 s from now.
+                float mult = Mathf.Clamp(LengthMult, 0.2f, 5f);
+                existing.End = Mathf.Min(existing.End + 15f * mult, Time.time + 150f * mult);
                 Say(npc, "Oh no... MORE?", 2.2f);
                 Vo(npc, VoUhOh);
                 return;

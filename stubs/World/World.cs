@@ -122,14 +122,16 @@ namespace StandIn
             return g;
         }
 
-        /// <summary>A visible box without a collider.</summary>
+        /// <summary>A visible box without a collider. Its mesh is the box's size and its scale one, as a model's
+        /// mesh scales evenly.</summary>
         private static GameObject Part(Transform parent, string name, Vector3 size)
         {
             var g = GameObject.CreatePrimitive(PrimitiveType.Cube);
             Object.Destroy(g.GetComponent<BoxCollider>());
             g.name = name;
             g.transform.SetParent(parent, false);
-            g.transform.localScale = size;
+            var mesh = g.GetComponent<MeshFilter>().sharedMesh;
+            mesh.vertices = ((Vector3[])mesh.vertices).Select(v => Vector3.Scale(v, size)).ToArray();
             return g;
         }
 

@@ -97,8 +97,9 @@ internal static class FortifyApi {
         if (Menus.Add(name) && Menus.Count == 1) Free(true);
     }
 
+    /// <summary>Out of a game (a menu closed while leaving), the cursor stays as the game set it.</summary>
     public static void CloseMenu(string name) {
-        if (Menus.Remove(name) && Menus.Count == 0) Free(false);
+        if (Menus.Remove(name) && Menus.Count == 0 && InGame) Free(false);
     }
 
     private static void Free(bool free) {
