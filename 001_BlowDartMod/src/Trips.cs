@@ -51,6 +51,8 @@ internal static class Trips
 
     // --- config -----------------------------------------------------------
     public static float LengthMult = 1f;       // trip length multiplier
+    // The multiplier as trips use it: clamped to 0.2–5, so a setting of 0 still gives a trip its length.
+    private static float BoundedLengthMult => Mathf.Clamp(LengthMult, 0.2f, 5f);
     // Whether a dart applies the product's REAL effects (PCP size/rage, weed giggles+hunger, etc.) via
     // the game's ApplyEffectsToNPC. If a game update breaks those hooks this silently does nothing —
     // turn it off and the darts still work in full (blow dart movement/visuals).
@@ -208,7 +210,7 @@ internal static class Trips
         };
         // The multiplier is clamped to 0.2–5. A setting of 10 still gives LSD only 250 s, and 0
         // gives 10 s.
-        return secs * Mathf.Clamp(LengthMult, 0.2f, 5f);
+        return secs * BoundedLengthMult;
     }
 
     private static void Say(NPC n, string text, float secs = 3.2f)
@@ -255,10 +257,9 @@ internal static class Trips
             // Same drug again? Top up the time. A different drug replaces the old one.
             if (existing.Kind == kind)
             {
-                // A repeat dart adds 15 s (scaled as Duration is) but never sets End more than 150 s
-                // (scaled) past now. With a multiplier of 1 and 40 s left, End moves to 55 s from now.
-                float mult = Mathf.Clamp(LengthMult, 0.2f, 5f);
-                existing.End = Mathf.Min(existing.End + 15f * mult, Time.time + 150f * mult);
+                // A repeat dart adds 15 s (scaled) but never sets End more than 150 s (scaled)
+                // past now. With a multiplier of 1 and 40 s left, End moves to 55 s from now.
+                existing.End = Mathf.Min(existing.End + 15f * BoundedLengthMult, Time.time + 150f * BoundedLengthMult);
                 Say(npc, "Oh no... MORE?", 2.2f);
                 Vo(npc, VoUhOh);
                 return;
