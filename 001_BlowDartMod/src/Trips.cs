@@ -981,9 +981,9 @@ internal static class Trips
                         // and ends at zero height.
                         float f = Mathf.Sin((p - 5f) / 4f * Mathf.PI);       // rise then settle (a hump, no jolt)
                         sink = 0.45f * f;                                    // up off the ground
-                        // Adds up to 640° of extra turn by p = 9. Outside the window the term is
-                        // zero.
-                        yaw += (p - 5f) * 160f;                               // wide turn all the way round
+                        // Adds up to 720° of extra turn by p = 9, two whole turns, so dropping the
+                        // term outside the window leaves the body where it faces.
+                        yaw += (p - 5f) * 180f;                               // wide turn all the way round
                     }
                 }
                 sink += Mathf.Abs(Mathf.Sin(age * 4f)) * 0.06f;   // the hop

@@ -352,7 +352,7 @@ internal static class Ads {
         if (mf == null || mf.sharedMesh == null) {
             foreach (MeshFilter f in part.GetComponentsInChildren<MeshFilter>(true))
                 if (f != null && f.sharedMesh != null) { mf = f; break; }
-            if (mf == null) return null;
+            if (mf == null || mf.sharedMesh == null) return null;
         }
         return model.InverseTransformPoint(mf.transform.TransformPoint(mf.sharedMesh.bounds.center));
     }

@@ -261,7 +261,7 @@ internal static class GunFactory
             // E.g. a donor drop of 0.1, AccDrop 1.2 and a grip on an underbarrel gun give 0.1 ×
             // 1.2 × 0.55 = 0.066.
             w.AccuracyDropPerShot = d.AccuracyDropPerShot * g.AccDrop * (l != null && l.Grip && g.Under ? 0.55f : 1f);
-            w.AimDuration = d.AimDuration * (l != null && l.Optic == "ar_reddot" ? 0.75f : 1f);
+            w.AimDuration = d.AimDuration * (l != null && l.Optic == "ar_reddot" && g.RedDot ? 0.75f : 1f);
         }
         var laserFine = l != null && l.Laser && g.Laser;
         var gripFine = l != null && l.Grip && g.Under;
