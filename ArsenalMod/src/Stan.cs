@@ -62,21 +62,21 @@ internal static class Stan
         Transform stan = arms[0].transform;
         try { var npc = arms[0].GetComponentInParent<Il2CppScheduleOne.NPCs.NPC>(); if (npc != null) stan = npc.transform; } catch { }
         Vector3 sp = stan.position;
-        Vector3 back = stan.forward; back.y = 0; back.Normalize();
-        if (back.sqrMagnitude < 0.5f) back = Vector3.forward;
-        Vector3 right = Vector3.Cross(Vector3.up, back);
-        Vector3 customerSpot = sp + back * 3.2f + Vector3.up * 1.6f;
+        Vector3 front = stan.forward; front.y = 0; front.Normalize();
+        if (front.sqrMagnitude < 0.5f) front = Vector3.forward;
+        Vector3 right = Vector3.Cross(Vector3.up, front);
+        Vector3 customerSpot = sp + front * 3.2f + Vector3.up * 1.6f;
 
         // The first flat, clear floor beside Stan, his left side first (the crate tries his right
         // first), turned so its front faces the customer spot.
-        Vector3 pos = sp + back * 2.2f - right * 2.6f;
-        Quaternion rot = Quaternion.LookRotation(-back, Vector3.up);
+        Vector3 pos = sp + front * 2.2f - right * 2.6f;
+        Quaternion rot = Quaternion.LookRotation(-front, Vector3.up);
         bool found = false;
         foreach (float ahead in new[] { 1.6f, 2.2f, 1.0f, 2.8f })
         {
             foreach (float side in new[] { -2.2f, -3.0f, 2.2f, 3.0f, -3.8f, 3.8f })
             {
-                if (!Physics.Raycast(sp + right * side + back * ahead + Vector3.up * 1.5f, Vector3.down, out var g, 3.5f, ~(1 << 2), QueryTriggerInteraction.Ignore)) continue;
+                if (!Physics.Raycast(sp + right * side + front * ahead + Vector3.up * 1.5f, Vector3.down, out var g, 3.5f, ~(1 << 2), QueryTriggerInteraction.Ignore)) continue;
                 if (Mathf.Abs(g.point.y - sp.y) > 0.4f) continue;
                 Vector3 away = customerSpot - g.point; away.y = 0;
                 if (away.sqrMagnitude < 0.3f) continue;

@@ -103,10 +103,10 @@ namespace BlowDartMod
                         g.transform.localPosition = new Vector3(-0.48f, 0f, 0f);   // centre the body on the pivot
                         g.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);  // barrel along the icon's length
                         icon.transform.rotation = Quaternion.Euler(0f, 0f, 32f);   // a little tilt so it doesn't look flat
-                        // Built after SwitchKey is parsed, so it names the configured key. A key
-                        // changed later shows up here only after a restart.
                         return icon;
                     },
+                    // Built after SwitchKey is parsed, so it names the configured key. A key
+                    // changed later shows up here only after a restart.
                     Description = "A bamboo blow dart. Equip it, load a dose with " + SwitchKey + " (weed, shrooms, meth or coke from your pockets, plus LSD, opioids, PCP, ketamine, DXM or salvia with the EldeLio labs) and shoot people, cops included, to make them trip out. Takes Arsenal attachments.",
                 });
                 Catalog.Add(new ItemSpec
@@ -445,7 +445,7 @@ namespace BlowDartMod
             return n <= 0;
         }
 
-        // give yourself an item (the dev key). Returns false if it didn't fit.
+        // put n of an item in your pockets. Returns false if it didn't fit.
         public static bool Give(string id, int n = 1)
         {
             try

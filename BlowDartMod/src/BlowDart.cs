@@ -61,7 +61,7 @@ namespace BlowDartMod
                     Vector3 d = cam.transform.position - _crate.transform.position;
                     // The player must be within 7 of the crate, and the look ray must hit its box
                     // within 3.5.
-                    if (d.sqrMagnitude <= 7f * 7f && _box != null && _box.Raycast(new Ray(cam.transform.position, cam.transform.forward), out var h, 3.5f))
+                    if (d.sqrMagnitude <= 7f * 7f && _box != null && _box.Raycast(new Ray(cam.transform.position, cam.transform.forward), out _, 3.5f))
                     {
                         Hint = "[" + FortifyApi.UseKey + "] Buy a blow dart and darts from Stan (cash only)";
                         if (FortifyApi.KeyDown(FortifyApi.UseKey)) Shop.Show();
@@ -88,13 +88,13 @@ namespace BlowDartMod
             Transform stanAt = dlg.transform;
             try { var npc = dlg.GetComponentInParent<Il2CppScheduleOne.NPCs.NPC>(); if (npc != null) stanAt = npc.transform; } catch { }
             Vector3 sp = stanAt.position;
-            Vector3 back = stanAt.forward; back.y = 0; back.Normalize();
+            Vector3 front = stanAt.forward; front.y = 0; front.Normalize();
             // If Stan's forward is nearly vertical, flattening leaves almost nothing, so this
             // falls back to world forward.
-            if (back.sqrMagnitude < 0.5f) back = Vector3.forward;
-            Vector3 right = Vector3.Cross(Vector3.up, back);
+            if (front.sqrMagnitude < 0.5f) front = Vector3.forward;
+            Vector3 right = Vector3.Cross(Vector3.up, front);
             // The customer spot is 3.2 in front of Stan and 1.6 up.
-            Vector3 customerSpot = sp + back * 3.2f + Vector3.up * 1.6f;
+            Vector3 customerSpot = sp + front * 3.2f + Vector3.up * 1.6f;
 
             // Look for a flat clear floor beside Stan.
             Vector3 pos = default(Vector3);
@@ -108,7 +108,7 @@ namespace BlowDartMod
             {
                 foreach (float side in sides)
                 {
-                    Vector3 above = sp + right * side + back * ahead + Vector3.up * 1.5f;
+                    Vector3 above = sp + right * side + front * ahead + Vector3.up * 1.5f;
                     // The mask skips layer 2 (Ignore Raycast) and the query ignores triggers. The
                     // ray starts 1.5 above Stan and travels 3.5 down, so it finds floor down to 2
                     // below his height.
@@ -141,8 +141,8 @@ namespace BlowDartMod
             if (!found)
             {
                 // The fallback spot is used without any floor or clearance check.
-                pos = sp + back * 2.2f + right * 2.6f;
-                rot = Quaternion.LookRotation(-back, Vector3.up);
+                pos = sp + front * 2.2f + right * 2.6f;
+                rot = Quaternion.LookRotation(-front, Vector3.up);
                 WoodKit.Kit.Log?.Msg("Blow Dart: no clear spot by Stan, so the crate goes beside his table.");
             }
 
@@ -209,13 +209,13 @@ namespace BlowDartMod
             float dollars;
             switch (id)
             {
-                case "bd_blowgun": dollars = 450f; break;
-                case "bd_ketamine": dollars = 60f; break;
-                case "bd_dxm": dollars = 35f; break;
-                case "bd_salvia": dollars = 45f; break;
-                case "bd_carfentanil": dollars = 90f; break;
-                // Any id not listed falls back to 8, which includes "bd_darts".
-                default: dollars = 8f; break; // darts
+                case "bd_blowgun": dollars = BlowCore.GunPrice; break;
+                case "bd_ketamine": dollars = BlowCore.KetaminePrice; break;
+                case "bd_dxm": dollars = BlowCore.DxmPrice; break;
+                case "bd_salvia": dollars = BlowCore.SalviaPrice; break;
+                case "bd_carfentanil": dollars = BlowCore.CarfentanilPrice; break;
+                // Any id not listed falls back to the dart price, which includes "bd_darts".
+                default: dollars = BlowCore.DartPrice; break; // darts
             }
             return Mathf.Round(dollars * BlowCore.PriceMult);
         }
@@ -239,7 +239,7 @@ namespace BlowDartMod
             try { if (each > 0) S1API.Money.Money.ChangeCashBalance(-each * n, true, true); }
             catch (Exception e) { WoodKit.Kit.Log?.Warning("Blow Dart: paying Stan (" + e.Message + ")."); return; }
             inv.AddItemToInventory(inst);
-            Toast("Bought " + n + " x " + ((Il2CppScheduleOne.Core.Items.Framework.BaseItemDefinition)def).Name + " for $" + (each * n).ToString("N0") + ".");
+            Toast("Bought " + n + " x " + def.Name + " for $" + (each * n).ToString("N0") + ".");
         }
         static void Toast(string s) { _toast = s; _toastUntil = Time.unscaledTime + 3f; }
 
@@ -250,13 +250,13 @@ namespace BlowDartMod
             // about 1.33.
             float s = Mathf.Clamp(Screen.height / 1080f, 0.9f, 2.0f);
             int Px(int n) => Mathf.RoundToInt(n * s);
-            const float WW = 660f, HH = 740f;
-            float x0 = (Screen.width - WW * s) * 0.5f, y0 = (Screen.height - HH * s) * 0.5f;
+            const float PageW = 660f, PageH = 740f;
+            float x0 = (Screen.width - PageW * s) * 0.5f, y0 = (Screen.height - PageH * s) * 0.5f;
             Rect S(float sx, float sy, float rw, float rh) => new Rect(x0 + sx * s, y0 + sy * s, rw * s, rh * s);
-            Color green = Compat.Tint(Dose.Lsd);
-            WoodKit.Ui.Fill(S(0, 0, WW, HH), new Color(0.060f, 0.060f, 0.065f, 0.97f));
-            WoodKit.Ui.Frame(S(0, 0, WW, HH), green, Mathf.Max(1f, 2 * s));
-            WoodKit.Ui.Fill(S(0, 0, WW, 6), green);
+            Color accent = Compat.Tint(Dose.Lsd);
+            WoodKit.Ui.Fill(S(0, 0, PageW, PageH), new Color(0.060f, 0.060f, 0.065f, 0.97f));
+            WoodKit.Ui.Frame(S(0, 0, PageW, PageH), accent, Mathf.Max(1f, 2 * s));
+            WoodKit.Ui.Fill(S(0, 0, PageW, 6), accent);
             WoodKit.Ui.Text(S(24, 18, 400, 40), "STAN'S BLOW DARTS", Px(26), Color.white, TextAnchor.MiddleLeft);
             float cash = 0; try { cash = S1API.Money.Money.GetCashBalance(); } catch { }
             WoodKit.Ui.Text(S(400, 18, 236, 40), "Cash: $" + cash.ToString("N0"), Px(17), new Color(0.6f, 0.9f, 0.55f), TextAnchor.MiddleRight);
@@ -269,11 +269,11 @@ namespace BlowDartMod
             Row(S, Px, 5, "bd_carfentanil", "Carfentanil Vial", "One opioid dart dose. They drop on the spot and sleep it off.", new[] { 1, 5 });
 
             string stamp = (Compat.LsdLab ? "LSD Lab, " : "") + (Compat.PoppyLab ? "Poppy Lab, " : "") + (Compat.AngelDustLab ? "Angel Dust Lab (PCP), " : "") + "weed and shrooms from your pockets work too." + (Compat.Arsenal ? " Arsenal parts fit." : "");
-            WoodKit.Ui.Text(S(24, HH - 88, 460, 40), stamp, Px(15), new Color(0.75f, 0.75f, 0.78f), TextAnchor.MiddleLeft);
+            WoodKit.Ui.Text(S(24, PageH - 88, 460, 40), stamp, Px(15), new Color(0.75f, 0.75f, 0.78f), TextAnchor.MiddleLeft);
             if (_toast != null && Time.unscaledTime < _toastUntil)
-                WoodKit.Ui.Text(S(24, HH - 48, 460, 30), _toast, Px(15), new Color(1f, 0.85f, 0.5f), TextAnchor.MiddleLeft);
+                WoodKit.Ui.Text(S(24, PageH - 48, 460, 30), _toast, Px(15), new Color(1f, 0.85f, 0.5f), TextAnchor.MiddleLeft);
             // Like Escape, the Close button closes on a later frame, here 2 frames on.
-            if (WoodKit.Ui.Button(S(500, HH - 52, 136, 36), "Close", true, false, Px(16))) _closeAt = Time.frameCount + 2;
+            if (WoodKit.Ui.Button(S(500, PageH - 52, 136, 36), "Close", true, false, Px(16))) _closeAt = Time.frameCount + 2;
         }
 
         static void Row(Func<float, float, float, float, Rect> S, Func<int, int> Px, int i, string id, string fallbackName, string blurb, int[] buys)
@@ -287,7 +287,7 @@ namespace BlowDartMod
             try
             {
                 var def = Il2CppScheduleOne.Registry.GetItem<Il2CppScheduleOne.ItemFramework.ItemDefinition>(id);
-                if (def != null) { name = ((Il2CppScheduleOne.Core.Items.Framework.BaseItemDefinition)def).Name; icon = ((Il2CppScheduleOne.Core.Items.Framework.BaseItemDefinition)def).Icon; }
+                if (def != null) { name = def.Name; icon = def.Icon; }
             }
             catch { }
             if (icon != null && icon.texture != null)

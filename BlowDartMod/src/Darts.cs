@@ -20,7 +20,7 @@ namespace BlowDartMod
             public float Gravity;
             public Dose Kind;
             public ProductItemInstance Dose;
-            public string Name;
+            public string DoseName;
             public float Born;
             public bool Stuck;
             public float StuckAt;
@@ -31,12 +31,12 @@ namespace BlowDartMod
         }
         private static readonly List<Shot> All = new();
 
-        public static void Launch(Vector3 from, Vector3 vel, float gravity, Dose kind, ProductItemInstance dose, string name)
+        public static void Launch(Vector3 from, Vector3 vel, float gravity, Dose kind, ProductItemInstance dose, string doseName)
         {
             var go = BdModels.Dart(kind);
             go.transform.position = from;
             go.transform.rotation = Quaternion.LookRotation(vel);
-            All.Add(new Shot { Go = go, Pos = from, Vel = vel, Gravity = gravity, Kind = kind, Dose = dose, Name = name, Born = Time.time });
+            All.Add(new Shot { Go = go, Pos = from, Vel = vel, Gravity = gravity, Kind = kind, Dose = dose, DoseName = doseName, Born = Time.time });
         }
 
         public static void Update()
@@ -111,7 +111,7 @@ namespace BlowDartMod
                 {
                     StickInto(s, best.transform, hitPoint, dir);
                     Sfx.At(hitPoint, "thunk", 0.8f, 18f);
-                    Trips.Hit(best, s.Kind, s.Dose, s.Name, hitPoint, dir);
+                    Trips.Hit(best, s.Kind, s.Dose, s.DoseName, hitPoint, dir);
                     s.Dose = null;  // the dose has been delivered
                 }
                 else if (hitDist < float.MaxValue)

@@ -100,7 +100,7 @@ namespace BlowDartMod
                 b.Vel *= Mathf.Max(0f, 1f - dt * 1.2f);
                 b.Vel += Vector3.up * b.Rise * dt;
                 b.Pos += b.Vel * dt;
-                // Smoke peaks near 0.55 after fading in over the first sixth of its life. Sparks
+                // Smoke fades in over the first sixth of its life, to about 0.46 (0.55·5/6), then out. Sparks
                 // fade in over the first tenth, then fall as 1−age². At age 0.5 that is 0.75.
                 float a = b.Soft
                     ? 0.55f * Mathf.Clamp01(age * 6f) * (1f - age)
@@ -184,8 +184,7 @@ namespace BlowDartMod
                 float d = Mathf.Sqrt(dx * dx + dy * dy) / radius;
                 float fall = Mathf.Pow(Mathf.Clamp01(1f - d), power);
                 int o = (y * 48 + x) * 4;
-                byte w = 255;
-                px[o] = px[o + 1] = px[o + 2] = w;
+                px[o] = px[o + 1] = px[o + 2] = 255;
                 px[o + 3] = (byte)(fall * 255f);
             }
             // Clamp keeps the transparent rim from wrapping onto the opposite edge.

@@ -165,7 +165,7 @@ internal static class Gun
                 var z = Zoom();
                 if (!_fovOn || !Mathf.Approximately(_fovFor, z))
                 {
-                    // The zoom applies to the tangent of the half angle.
+                    // With no hip FOV read yet, 70° is assumed.
                     var b = _baseFov; if (b <= 1f) b = 70f;
                     // The zoom divides the tangent of the half angle, not the angle. With a 70°
                     // hip FOV and the scope's 4x, tan(35°) = 0.700 becomes 0.175, giving 2 × 9.93°
@@ -416,41 +416,41 @@ internal static class Gun
                 FortifyApi.UiFill(new Rect(0, 0, x0 + 1, Screen.height), Color.black);
                 FortifyApi.UiFill(new Rect(x0 + size - 1, 0, Screen.width - x0 - size + 2, Screen.height), Color.black);
                 Ui.Image(new Rect(x0, 0, size, size), ScopeTex());
-                var w = new Color(0, 0, 0, 0.9f);
-                FortifyApi.UiFill(new Rect(x0 + size * 0.06f, cy - 1 * s, size * 0.88f, 2 * s), w);
-                FortifyApi.UiFill(new Rect(cx - 1 * s, size * 0.06f, 2 * s, size * 0.88f), w);
-                FortifyApi.UiFill(new Rect(x0 + size * 0.06f, cy - 3 * s, size * 0.30f, 6 * s), w);
-                FortifyApi.UiFill(new Rect(x0 + size * 0.64f, cy - 3 * s, size * 0.30f, 6 * s), w);
-                FortifyApi.UiFill(new Rect(cx - 3 * s, cy + size * 0.14f, 6 * s, size * 0.30f), w);
+                var reticle = new Color(0, 0, 0, 0.9f);
+                FortifyApi.UiFill(new Rect(x0 + size * 0.06f, cy - 1 * s, size * 0.88f, 2 * s), reticle);
+                FortifyApi.UiFill(new Rect(cx - 1 * s, size * 0.06f, 2 * s, size * 0.88f), reticle);
+                FortifyApi.UiFill(new Rect(x0 + size * 0.06f, cy - 3 * s, size * 0.30f, 6 * s), reticle);
+                FortifyApi.UiFill(new Rect(x0 + size * 0.64f, cy - 3 * s, size * 0.30f, 6 * s), reticle);
+                FortifyApi.UiFill(new Rect(cx - 3 * s, cy + size * 0.14f, 6 * s, size * 0.30f), reticle);
                 Dot(cx, cy, 6 * s, new Color(1f, 0.15f, 0.1f, 0.95f));
             }
             else if (at.Optic == "ar_reddot") Dot(cx, cy, 9 * s, new Color(1f, 0.1f, 0.08f, 0.95f));
             else Dot(cx, cy, 6 * s, new Color(1f, 1, 1, 0.8f));
         }
         var l = Current();
-        var w2 = 400f * s; var h = 76f * s;
-        var panel = new Rect(Screen.width - w2 - 24f * s, Screen.height - h - 120f * s, w2, h);
+        var panelW = 400f * s; var h = 76f * s;
+        var panel = new Rect(Screen.width - panelW - 24f * s, Screen.height - h - 120f * s, panelW, h);
         FortifyApi.UiFill(panel, new Color(0, 0, 0, 0.7f));
-        var dose = l != null ? Compat.Tint(l.Kind) : new Color(0.75f, 0.75f, 0.75f);
-        FortifyApi.UiFill(new Rect(panel.x, panel.y, 6 * s, h), dose);
-        var dose2 = l != null ? $"{Compat.Label(l.Kind).ToUpperInvariant()}  {l.Name} x{l.Qty}" : "NO DOSE LOADED";
-        FortifyApi.UiText(new Rect(panel.x + 16 * s, panel.y + 6 * s, w2 - 24 * s, 32 * s), dose2, Mathf.RoundToInt(20 * s), dose, TextAnchor.MiddleLeft, true);
+        var tint = l != null ? Compat.Tint(l.Kind) : new Color(0.75f, 0.75f, 0.75f);
+        FortifyApi.UiFill(new Rect(panel.x, panel.y, 6 * s, h), tint);
+        var doseText = l != null ? $"{Compat.Label(l.Kind).ToUpperInvariant()}  {l.Name} x{l.Qty}" : "NO DOSE LOADED";
+        FortifyApi.UiText(new Rect(panel.x + 16 * s, panel.y + 6 * s, panelW - 24 * s, 32 * s), doseText, Mathf.RoundToInt(20 * s), tint, TextAnchor.MiddleLeft, true);
         var tail = $"Darts: {_darts}" + (at.ExtMag ? $"   Quiver: {_quiver}/3" : "") + (Time.time < _readyAt ? "   loading..." : "");
-        FortifyApi.UiText(new Rect(panel.x + 16 * s, panel.y + 40 * s, w2 - 24 * s, 30 * s), tail, Mathf.RoundToInt(18 * s), Color.white, TextAnchor.MiddleLeft, true);
+        FortifyApi.UiText(new Rect(panel.x + 16 * s, panel.y + 40 * s, panelW - 24 * s, 30 * s), tail, Mathf.RoundToInt(18 * s), Color.white, TextAnchor.MiddleLeft, true);
         // Without the Arsenal mod the parts key is left out; the loop runs over keys, so the
         // fourth label is then not drawn.
         var keys = Compat.Arsenal
             ? new[] { "Left Click", "Right Click", BlowCore.SwitchKey.ToString(), BlowCore.PartsKey.ToString() }
             : new[] { "Left Click", "Right Click", BlowCore.SwitchKey.ToString() };
         var what = new[] { "Shoot", "Aim", "Switch dose", "Attachments" };
-        var row = 28f * s; var krows = keys.Length * row + 16f * s;
+        var row = 28f * s; var keysH = keys.Length * row + 16f * s;
         // The key panel's height follows the number of rows and it sits 8 px (scaled) above the
         // dose panel.
-        var kp = new Rect(panel.x, panel.y - krows - 8f * s, w2, krows);
+        var kp = new Rect(panel.x, panel.y - keysH - 8f * s, panelW, keysH);
         FortifyApi.UiFill(kp, new Color(0, 0, 0, 0.7f));
         for (int i = 0; i < keys.Length; i++)
         {
-            var r = new Rect(kp.x + 16 * s, kp.y + 8 * s + i * row, w2 - 24 * s, row);
+            var r = new Rect(kp.x + 16 * s, kp.y + 8 * s + i * row, panelW - 24 * s, row);
             FortifyApi.UiText(new Rect(r.x, r.y, 150 * s, row), "[" + keys[i] + "]", Mathf.RoundToInt(18 * s), new Color(1f, 0.85f, 0.45f), TextAnchor.MiddleLeft, true);
             FortifyApi.UiText(new Rect(r.x + 156 * s, r.y, r.width - 156 * s, row), what[i], Mathf.RoundToInt(18 * s), Color.white, TextAnchor.MiddleLeft, true);
         }

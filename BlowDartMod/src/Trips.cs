@@ -59,7 +59,7 @@ internal static class Trips
     public static bool ProductEffects = true;
     public static int Count => All.Count;
 
-    // Nearby NPCs are re-read at most once a second.
+    // The NPCs are re-read at most once a second.
     private static float _nextList;
     private static NPC[] _npcs = Array.Empty<NPC>();
 
@@ -322,7 +322,7 @@ internal static class Trips
 
         try
         {
-            var sc = npc.Movement?.SpeedController;     // property, not PascalCase method
+            var sc = npc.Movement?.SpeedController;
             if (sc != null)
             {
                 // Registered under SpeedId, the same id Finish removes. Slowed records that there
@@ -337,7 +337,7 @@ internal static class Trips
         {
             try
             {
-                // "Cop is faraway": blind them to the player for the trip.
+                // Blind them to the player for the trip.
                 t.Cone = npc.Awareness?.VisionCone;
                 if (t.Cone != null)
                 {
@@ -744,22 +744,22 @@ internal static class Trips
     /// </summary>
     private static void Collapse(Trip t, float now)
     {
-        bool refusenik = t.Kind == Dose.Salvia;
-        bool bolt = t.Kind == Dose.Carfentanil;     // held down for the whole trip
+        bool salvia = t.Kind == Dose.Salvia;
+        bool carfentanil = t.Kind == Dose.Carfentanil;     // held down for the whole trip
 
         if (t.Nodding)
         {
             bool down = Ragdolled(t);
 
             // Pull them back up once they've been down a while.
-            if (!bolt && now - t.NodAt > 8f && down)
+            if (!carfentanil && now - t.NodAt > 8f && down)
             {
                 try { t.Npc.Movement.DeactivateRagdoll(); }
                 catch { }                           // nothing to deactivate, or up already — no-op
             }
 
             // Carfentanil: back down they go if they get up early.
-            if (bolt && !down && now < t.End - 3f)
+            if (carfentanil && !down && now < t.End - 3f)
             {
                 try { t.Npc.Movement.ActivateRagdoll_Server(HeadPos(t), t.Npc.transform.forward, 1.5f); }
                 catch { }
@@ -770,30 +770,30 @@ internal static class Trips
                 // Opioids nod again 6–9 s later. Salvia gets a second fall 7–10 s later only if
                 // its first came within 5 s of kick-in; otherwise NextNod is pushed past End and
                 // it never falls again.
-                t.NextNod = !refusenik ? now + UnityEngine.Random.Range(6f, 9f)
+                t.NextNod = !salvia ? now + UnityEngine.Random.Range(6f, 9f)
                       : t.NodAt < t.KickIn + 5f ? now + UnityEngine.Random.Range(7f, 10f)
                       : t.End + 99f;    // Salvia goes down twice at most
-                Say(t.Npc, refusenik ? "WHERE AM I?! WHAT YEAR IS IT?!" : "Huh?! I'm up! I'm up...", 2.2f);
+                Say(t.Npc, salvia ? "WHERE AM I?! WHAT YEAR IS IT?!" : "Huh?! I'm up! I'm up...", 2.2f);
             }
             return;
         }
 
         // Salvia and carfentanil go down straight away instead of waiting for a nod.
-        if ((refusenik || bolt) && t.NodAt < 0f && now - t.KickIn > (bolt ? 0.1f : 0.8f)) t.NextNod = now;
+        if ((salvia || carfentanil) && t.NodAt < 0f && now - t.KickIn > (carfentanil ? 0.1f : 0.8f)) t.NextNod = now;
 
         if (now < t.NextNod) return;
         // No new fall is started in the last 6 s of the trip (3 s for carfentanil), which leaves
         // time to get up before Finish runs.
-        if (now >= t.End - (bolt ? 3f : 6f)) return;   // don't go down in the last stretch of the trip
+        if (now >= t.End - (carfentanil ? 3f : 6f)) return;   // don't go down in the last stretch of the trip
 
         t.Nodding = true;
         t.NodAt = now;
         try
         {
-            Vector3 to = refusenik
+            Vector3 to = salvia
                 ? Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360f), Vector3.up) * t.Npc.transform.forward
                 : t.Npc.transform.forward;
-            t.Npc.Movement.ActivateRagdoll_Server(HeadPos(t), to, refusenik ? 6f : 2.5f);
+            t.Npc.Movement.ActivateRagdoll_Server(HeadPos(t), to, salvia ? 6f : 2.5f);
         }
         catch
         {
@@ -804,7 +804,7 @@ internal static class Trips
             return;
         }
 
-        if (refusenik)
+        if (salvia)
         {
             Say(t.Npc, Pick(t.Cop != null ? SalCop : SalCiv), 3f);
             Vo(t.Npc, VoYell);
@@ -900,8 +900,8 @@ internal static class Trips
                 // Roiling greens pulled in towards them.
                 for (int i = 0; i < 3; i++)
                 {
-                    UnityEngine.Vector3 close = t.Npc.transform.position
-                        + UnityEngine.Vector3.up * UnityEngine.Random.Range(0.1f, 1.2f)
+                    Vector3 close = t.Npc.transform.position
+                        + Vector3.up * UnityEngine.Random.Range(0.1f, 1.2f)
                         + UnityEngine.Random.insideUnitSphere * 0.9f;
                     // Velocity points at the NPC and scales with distance, so farther motes rush
                     // in faster.
@@ -933,7 +933,7 @@ internal static class Trips
     {
         if (All.Count == 0) return;
         float now = Time.time;
-        UnityEngine.Transform cam = Gun.Cam();
+        Transform cam = Gun.Cam();
 
         foreach (Trip t in All.Values)
         {
@@ -1051,8 +1051,8 @@ internal static class Trips
         if (!t.Anim.isActiveAndEnabled) return;
 
         // Arm and head axes follow the posed body when there is one, so they turn with the spin.
-        Transform up = t.Body != null ? t.Body : t.Npc.transform;
-        Vector3 fwd = up.forward, right = up.right;
+        Transform basis = t.Body != null ? t.Body : t.Npc.transform;
+        Vector3 fwd = basis.forward, right = basis.right;
 
         switch (k)
         {
@@ -1088,8 +1088,8 @@ internal static class Trips
 
             case Dose.Pcp: case Dose.Steroid:
                 // Arms flail wide and up-and-down, head back.
-                float throw_ = 10f * Mathf.Sin(age * 8f);
-                Turn(t, t.LArm, fwd, (-85f - throw_) * w); Turn(t, t.RArm, fwd, (85f + throw_) * w);
+                float flail = 10f * Mathf.Sin(age * 8f);
+                Turn(t, t.LArm, fwd, (-85f - flail) * w); Turn(t, t.RArm, fwd, (85f + flail) * w);
                 Turn(t, t.LFore, fwd, -95f * w);          Turn(t, t.RFore, fwd, 95f * w);
                 Turn(t, t.Chest, right, -10f * w);
                 Turn(t, t.Head, right, (-15f + 6f * Mathf.Sin(age * 11f)) * w);
@@ -1143,11 +1143,11 @@ internal static class Trips
         // a write.
         if (bone == null || Mathf.Abs(degrees) < 0.01f) return;
         nint k = bone.Pointer;
-        Quaternion now = bone.localRotation;
+        Quaternion current = bone.localRotation;
         // Skip the turn when the bone still holds exactly the rotation this method left last time.
         // That means the animator hasn't rewritten it since, and turning again would stack a
         // second offset on top of the first.
-        if (t.LastSet.TryGetValue(k, out var prev) && now.Equals(prev)) return;
+        if (t.LastSet.TryGetValue(k, out var prev) && current.Equals(prev)) return;
         // Pre-multiplying applies the turn about a world axis on top of whatever pose the animator
         // produced this frame.
         bone.rotation = Quaternion.AngleAxis(degrees, axis) * bone.rotation;
