@@ -51,7 +51,7 @@ internal static class Ads {
     private static float _weight;                 // how far up the sights are right now
 
     private static string _sightKey;
-    private static Sight _sight;                // the sights of the gun that `_mover` is
+    private static Sight _sight;                // the sights last looked up, for _sightKey
     private static bool _warned;
     private static bool _hooked;                // the ViewmodelAvatar hook was made
     private static bool _eyeTold;
@@ -236,7 +236,7 @@ internal static class Ads {
         Vector3 upW = dir(model.TransformDirection(Vector3.up));
         Vector3 eyeW = point(cam.position);
         Vector3 lookW = dir(cam.forward);
-        Vector3 cup = dir(cam.up);
+        Vector3 camUpW = dir(cam.up);
 
         // Normalizing a zero vector gives zero, so its square length falls under 0.5.
         if (barrelW.sqrMagnitude < 0.5f || lookW.sqrMagnitude < 0.5f) return; // a scale of zero gives no direction to turn to
@@ -247,7 +247,7 @@ internal static class Ads {
 
         // Maps the barrel's frame onto the camera's: forward goes to the view and the gun's up to
         // the camera's up, so roll is levelled too.
-        Quaternion turn = Quaternion.LookRotation(lookW, cup)
+        Quaternion turn = Quaternion.LookRotation(lookW, camUpW)
                         * Quaternion.Inverse(Quaternion.LookRotation(barrelW, upW));
         // Weight 0 applies none of the turn and 1 applies all of it; values between slerp.
         Quaternion blend = Quaternion.Slerp(Quaternion.identity, turn, weight);
@@ -367,8 +367,7 @@ internal static class Ads {
         Transform next = null;
         if (clear) {
             Transform body = ArsModels.Find(model, "Att_RedDot");
-            Transform x = body != null ? ArsModels.Find(body, "ar_lens") : null;
-            next = x;
+            next = body != null ? ArsModels.Find(body, "ar_lens") : null;
         }
         // A lens is shown again only when it is no longer the one to hide.
         if (_lens != null && _lens != next) Show(_lens, true);
@@ -486,7 +485,7 @@ public static class ArsenalApi {
         if (string.IsNullOrEmpty(id)) return null;
         // A gun with its own avatar model gets its own path. Any donor other than shotgun or
         // revolver falls to the pistol.
-        if (AvatarGuns.HasDonor(id)) return "WoodArsenal/" + id;
+        if (AvatarGuns.HasDonor(id)) return AvatarGuns.Prefix + id;
         GunSpec g = Guns.Get(id);
         if (g == null) return null;
         if (g.Donor == Donor.Shotgun) return "Avatar/Equippables/PumpShotgun";

@@ -60,12 +60,12 @@ internal static class ArsModels
     }
 
     private static readonly Dictionary<string, Dictionary<string, Material[]>> Factory = new();
-    private static readonly Dictionary<string, GameObject> Guns_ = new();
+    private static readonly Dictionary<string, GameObject> BuiltGuns = new();
 
     /// <summary>The weapon with all its attachments fitted (hidden), built once per weapon.</summary>
     public static GameObject Gun(GunSpec g)
     {
-        if (Guns_.TryGetValue(g.Id, out GameObject cached) && cached != null) return cached;
+        if (BuiltGuns.TryGetValue(g.Id, out GameObject cached) && cached != null) return cached;
         GameObject root = new GameObject("ar_Gun_" + g.Id);
         root.transform.SetParent(Models.Root, false);
         // Attachments are fitted onto this copy, never onto the cached raw model.
@@ -91,7 +91,7 @@ internal static class ArsModels
             mats[Key(r.transform, root.transform)] = a;
         }
         Factory[g.Id] = mats;
-        Guns_[g.Id] = root;
+        BuiltGuns[g.Id] = root;
         return root;
     }
 

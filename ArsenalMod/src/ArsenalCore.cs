@@ -57,7 +57,7 @@ namespace ArsenalMod
                     "Price multiplier", "Multiplies every price at Stan's Arsenal (1 = normal, 0 = free).");
                 // Reads the preference on every call, so a changed multiplier applies without a
                 // restart. A missing entry counts as 1.
-                Kit.PriceMultiplier = () => _price?.Value ?? 1f;
+                Kit.PriceMultiplier = () => PriceMult;
 
                 var cat = MelonPreferences.GetCategory("ArsenalController") ??
                           MelonPreferences.CreateCategory("ArsenalController", "Arsenal: controller buttons");
@@ -74,22 +74,19 @@ namespace ArsenalMod
 
                 foreach (var p in Parts.All)
                 {
-                    // The BuildModel and IconModel lambdas capture pp and only run later, when a
-                    // model is built.
-                    var pp = p;
                     Catalog.Add(new ItemSpec
                     {
-                        Id = pp.Id, Name = pp.Name, Kind = PlaceKind.Ground, Price = pp.Price, RotateStep = 0,
+                        Id = p.Id, Name = p.Name, Kind = PlaceKind.Ground, Price = p.Price, RotateStep = 0,
                         StackLimit = 5, NotSold = true, IconColor = new Color(0.10f, 0.10f, 0.12f),
-                        Description = pp.Blurb + " Fit it at a Gun Rack's workbench or at Stan's.",
-                        BuildModel = () => ArsModels.Copy(pp.Model),
+                        Description = p.Blurb + " Fit it at a Gun Rack's workbench or at Stan's.",
+                        BuildModel = () => ArsModels.Copy(p.Model),
                         // The magazine's icon model is turned a quarter round.
-                        IconModel = pp.Model == "AR_MagItem"
-                            ? () => { var m = ArsModels.Copy(pp.Model); m.transform.rotation = Quaternion.Euler(0, 90, 0); return m; }
+                        IconModel = p.Model == "AR_MagItem"
+                            ? () => { var m = ArsModels.Copy(p.Model); m.transform.rotation = Quaternion.Euler(0, 90, 0); return m; }
                             : null
                     });
                     // Every part shares this placer. It only sets a hint and returns true.
-                    Kit.CustomPlace[pp.Id] = (Kit.Placer)HoldingPart;
+                    Kit.CustomPlace[p.Id] = HoldingPart;
                 }
 
                 // The rack: a walnut wall display.
@@ -262,9 +259,8 @@ namespace ArsenalMod
             if (FortifyApi.KeyDown(KeyCode.Z)) ArsenalScreen.ShowShop();
             if (FortifyApi.KeyDown(KeyCode.End) && Stan.Here)
             {                      // back to Stan
-                Vector3 c = Stan.Spot;
                 // Puts the player 2.4 m in front of Stan and 0.1 m up, facing him.
-                try { PlayerSingleton<PlayerMovement>.Instance.Teleport(c + Stan.Front * 2.4f + Vector3.up * 0.1f,
+                try { PlayerSingleton<PlayerMovement>.Instance.Teleport(Stan.Spot + Stan.Front * 2.4f + Vector3.up * 0.1f,
                       Quaternion.LookRotation(-Stan.Front, Vector3.up), true); } catch { }
             }
             if (FortifyApi.KeyDown(KeyCode.H)) DevInfo();
@@ -287,17 +283,17 @@ namespace ArsenalMod
                 if (FortifyApi.KeyDown(KeyCode.DownArrow)) step.y -= 0.005f;
                 if (FortifyApi.KeyDown(KeyCode.PageUp)) step.z += 0.010f;
                 if (FortifyApi.KeyDown(KeyCode.PageDown)) step.z -= 0.010f;
-                float ms = 1f;
-                if (FortifyApi.KeyDown(KeyCode.Minus)) ms = 0.97f;
-                if (FortifyApi.KeyDown(KeyCode.Equals)) ms = 1.03f;
+                float grow = 1f;
+                if (FortifyApi.KeyDown(KeyCode.Minus)) grow = 0.97f;
+                if (FortifyApi.KeyDown(KeyCode.Equals)) grow = 1.03f;
                 Vector3 rot = Vector3.zero;
                 if (FortifyApi.KeyDown(KeyCode.Semicolon)) rot.x -= 1;
                 if (FortifyApi.KeyDown(KeyCode.Quote)) rot.x += 1;
                 if (FortifyApi.KeyDown(KeyCode.Comma)) rot.y -= 1;
                 if (FortifyApi.KeyDown(KeyCode.Period)) rot.y += 1;
                 // Nudge is called only when some key changed something.
-                if (step != Vector3.zero || rot != Vector3.zero || ms != 1f)
-                    GunFactory.Nudge(hs.Donor, step, rot, ms, Held.Weapon.transform);
+                if (step != Vector3.zero || rot != Vector3.zero || grow != 1f)
+                    GunFactory.Nudge(hs.Donor, step, rot, grow, Held.Weapon.transform);
             }
         }
 

@@ -624,28 +624,28 @@ internal static class ArsenalScreen
             if (have != 0) { Label(x + 330f, y + 30f, 150f, 22f, $"You have {have}", 12, new Color(0.55f, 0.9f, 0.55f), TextAnchor.MiddleRight, false); }
         });
 
-        var g2 = all[sel];
-        Picture(top, "ammo_" + g2.Id, () => ArsModels.Copy(g2.AmmoModel), 0.32f);
+        var spec = all[sel];
+        Picture(top, "ammo_" + spec.Id, () => ArsModels.Copy(spec.AmmoModel), 0.32f);
 
         float yb = top + PicH + 12f;
-        Label(560f, yb, 800f, 36f, g2.AmmoName.ToUpperInvariant(), 26, Color.white);
-        string what = g2.Rounds
-            ? $"Loose rounds for the {g2.Name}. It loads them one at a time, {g2.Mag} at most."
-            : g2.Donor == Donor.Revolver
-                ? $"A speed loader for the {g2.Name}: {g2.Mag} rounds, loaded into the cylinder one by one. Each takes a pocket slot."
-                : $"A loaded magazine for the {g2.Name}: a full {g2.Mag} rounds{(g2.ExtMag ? $" ({g2.MagExt} with the Extended Mag Kit fitted)" : "")}. A reload uses one, and each takes a pocket slot.";
+        Label(560f, yb, 800f, 36f, spec.AmmoName.ToUpperInvariant(), 26, Color.white);
+        string what = spec.Rounds
+            ? $"Loose rounds for the {spec.Name}. It loads them one at a time, {spec.Mag} at most."
+            : spec.Donor == Donor.Revolver
+                ? $"A speed loader for the {spec.Name}: {spec.Mag} rounds, loaded into the cylinder one by one. Each takes a pocket slot."
+                : $"A loaded magazine for the {spec.Name}: a full {spec.Mag} rounds{(spec.ExtMag ? $" ({spec.MagExt} with the Extended Mag Kit fitted)" : "")}. A reload uses one, and each takes a pocket slot.";
         Label(560f, yb + 38f, 900f, 50f, what, 15, Sub, TextAnchor.UpperLeft, false);
 
         // Loose-round guns sell in tens; the others sell whole mags or loaders.
-        int[] amounts = g2.Rounds ? new[] { 10, 20, 40 } : new[] { 1, 2, 4 };
+        int[] amounts = spec.Rounds ? new[] { 10, 20, 40 } : new[] { 1, 2, 4 };
         float yButtons = H - 104f;
         for (int i = 0; i < amounts.Length; i++)
         {
             int a = amounts[i];
-            string unit = g2.Donor == Donor.Revolver ? "loader" : "mag";
-            string lbl = g2.Rounds ? $"{a} rounds  {Money(g2.AmmoPrice * a * Mult)}" : $"{a} {unit}{(a > 1 ? "s" : "")}  {Money(g2.AmmoPrice * a * Mult)}";
+            string unit = spec.Donor == Donor.Revolver ? "loader" : "mag";
+            string lbl = spec.Rounds ? $"{a} rounds  {Money(spec.AmmoPrice * a * Mult)}" : $"{a} {unit}{(a > 1 ? "s" : "")}  {Money(spec.AmmoPrice * a * Mult)}";
             if (Button(560 + i * 304, yButtons, 292f, 50f, lbl, i == 0 ? Red : Steel, true, 16))
-            { Buy(g2.AmmoId, a, g2.AmmoPrice, g2.AmmoName); }
+            { Buy(spec.AmmoId, a, spec.AmmoPrice, spec.AmmoName); }
         }
     }
 
@@ -658,9 +658,8 @@ internal static class ArsenalScreen
         {
             string id = i < Parts.All.Length ? Parts.All[i].Id : "ar_rack";
             string name = i < Parts.All.Length ? Parts.All[i].Name : "Gun Rack";
-            // The rack's price of 1000 appears here and again on its Buy button and in its Buy
-            // call, and all three must agree.
-            float price = i < Parts.All.Length ? Parts.All[i].Price : 1000f;
+            // The rack sells at RackPrice, the price it is registered at.
+            float price = i < Parts.All.Length ? Parts.All[i].Price : ArsenalCore.RackPrice;
             Icon(x, y + 2f, 56f, id);
             Label(x + 66f, y + 4f, 300f, 26f, name, 17, Color.white);
             Label(x + 66f, y + 30f, 300f, 22f, i < Parts.All.Length ? "Attachment" : "Wall rack for six guns, with a workbench", 13, Sub, TextAnchor.MiddleLeft, false);
@@ -702,7 +701,7 @@ internal static class ArsenalScreen
             float y = top + PicH + 12f;
             Label(560f, y, 800f, 36f, "GUN RACK", 26, Color.white);
             Label(560f, y + 38f, 900f, 70f, "A walnut wall rack. Six guns stand in it with their parts and paint on show. Press E to put guns in or take them out, and R for the workbench, where you fit parts and paint your guns at home.", 15, Sub, TextAnchor.UpperLeft, false);
-            if (Button(1272f, H - 104f, 200f, 50f, "Buy " + Money(1000f * Mult), Red, true, 17)) { Buy("ar_rack", 1, 1000f, "Gun Rack"); }
+            if (Button(1272f, H - 104f, 200f, 50f, "Buy " + Money(ArsenalCore.RackPrice * Mult), Red, true, 17)) { Buy("ar_rack", 1, ArsenalCore.RackPrice, "Gun Rack"); }
         }
     }
 
@@ -741,18 +740,18 @@ internal static class ArsenalScreen
         {
             if (!Parts.Fits(spec, p.Id)) { continue; }
             bool fitted = lo.Has(p.Id);
-            uint inMine = InPockets(p.Id);
+            uint have = InPockets(p.Id);
             var row = R(560f, ypart, 440f, 46f);
             Ui.Fill(row, Row);
             Icon(566f, ypart + 3f, 40f, p.Id);
             Label(612f, ypart + 2f, 230f, 24f, p.Name, 15, Color.white);
-            Label(612f, ypart + 24f, 230f, 20f, fitted ? "Fitted" : (inMine != 0 ? $"You have {inMine}" : "Not fitted"), 12, fitted ? new Color(0.55f, 0.9f, 0.55f) : Sub, TextAnchor.MiddleLeft, false);
+            Label(612f, ypart + 24f, 230f, 20f, fitted ? "Fitted" : (have != 0 ? $"You have {have}" : "Not fitted"), 12, fitted ? new Color(0.55f, 0.9f, 0.55f) : Sub, TextAnchor.MiddleLeft, false);
             if (fitted)
             {
                 if (Button(850f, ypart + 6f, 142f, 34f, "Take off", Steel, true, 14))
                 { TakeOff(spec, lo, p); }
             }
-            else if (inMine != 0)
+            else if (have != 0)
             {
                 if (Button(850f, ypart + 6f, 142f, 34f, "Fit", Green, true, 15))
                 { FitPart(spec, lo, p, buy: false); }
@@ -777,11 +776,11 @@ internal static class ArsenalScreen
         }
 
         // --- the paint shop ---
-        Label(1020, ypart - (ypart - (top + PicH + 14f)), 450f, 26f, "PAINT", 15, Amber);
+        Label(1020, top + PicH + 14f, 450f, 26f, "PAINT", 15, Amber);
         // the swatches start under the PAINT heading
         float ypaint = top + PicH + 14f;
-        // GUIPaint adds the 30-unit heading gap, so the swatches line up with the first part row.
-        GUIPaint(spec, lo, W, top, ref ypaint);
+        // DrawPaint adds the 30-unit heading gap, so the swatches line up with the first part row.
+        DrawPaint(spec, lo, W, top, ref ypaint);
     }
 
     private static void FitPart(GunSpec g, Loadouts.Loadout l, Parts.Part p, bool buy)
@@ -841,7 +840,7 @@ internal static class ArsenalScreen
         Toast(s.Id == "factory" ? $"Your {g.Name} is back to its factory finish." : $"Your {g.Name} now has the {s.Name} finish.");
     }
 
-    private static void GUIPaint(GunSpec g, Loadouts.Loadout l, float W, float top, ref float y)
+    private static void DrawPaint(GunSpec g, Loadouts.Loadout l, float W, float top, ref float y)
     {
         y += 30f;
         const float x = 1020f;

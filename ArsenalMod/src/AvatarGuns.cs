@@ -128,12 +128,11 @@ internal static class AvatarGuns
         }
         if (main == null) return;
 
-        Mesh dref = main.GetComponent<MeshFilter>().sharedMesh;  // compared with the mesh the seat was authored on
-        Bounds dm = dref.bounds;
+        Mesh mainMesh = main.GetComponent<MeshFilter>().sharedMesh;  // compared with the mesh the seat was authored on
         // An authored seat is used when it was made for this same mesh; otherwise the place and axes come from the shape.
         (Vector3, Quaternion, float)? seat = GunFactory.SeatOf(id);
         // Seats are authored against a mesh by name, so any other mesh falls back to Shape.
-        bool seated = seat.HasValue && GunFactory.MainMeshOf(id) == dref.name;
+        bool seated = seat.HasValue && GunFactory.MainMeshOf(id) == mainMesh.name;
         Vector3 at;
         Quaternion q;
         if (seated)
@@ -143,7 +142,7 @@ internal static class AvatarGuns
         }
         else
         {
-            Shape(main.transform, root, dm, trigger, out at, out q);
+            Shape(main.transform, root, mainMesh.bounds, trigger, out at, out q);
         }
 
         // Undo the main mesh's own scale relative to the equippable, so our model is sized in the equippable's space.
@@ -177,7 +176,7 @@ internal static class AvatarGuns
         Live.Add(dr);
         // One line per weapon and run with dev keys on: where the gun was put and at what unit.
         if (S2_AR.ElleFen.FortifyApi.DevKeys && Reported.Add(id))
-            Kit.Log?.Msg($"Arsenal: {g.Name} in the hand on '{main.name}' (mesh {dref.name}, {(seated ? "first-person seat" : "shape")}), unit {unit:0.###}, {(dr.Mine ? "yours" : "someone else's")}.");
+            Kit.Log?.Msg($"Arsenal: {g.Name} in the hand on '{main.name}' (mesh {mainMesh.name}, {(seated ? "first-person seat" : "shape")}), unit {unit:0.###}, {(dr.Mine ? "yours" : "someone else's")}.");
 
     }
 
@@ -190,6 +189,7 @@ internal static class AvatarGuns
     {
         Vector3 fwd = main.InverseTransformDirection(root.forward).normalized;
         Vector3 up = main.InverseTransformDirection(root.up).normalized;
+        // Without a trigger, the root's axes, expressed in main's space, are kept.
         if (trigger != null)
         {
             Vector3 t = main.InverseTransformPoint(trigger.position);
@@ -205,7 +205,6 @@ internal static class AvatarGuns
             Vector3 ua = Mathf.Abs(Vector3.Dot(e, others[0])) >= Mathf.Abs(Vector3.Dot(e, others[1])) ? others[0] : others[1];
             float ud = Vector3.Dot(b.center - t, ua);
             up = ua * (ud >= 0f ? 1f : -1f);
-            // Without a trigger, the root's axes, expressed in main's space, are kept.
             at = t;
         }
         else at = b.center;

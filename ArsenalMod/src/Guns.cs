@@ -44,8 +44,8 @@ sealed class GunSpec
     public string AmmoModel;
     public float AmmoPrice;
     public bool Rounds;                     // buys boxes of loose rounds, not a magazine
-    public bool RedDot, Scope, Muzzle, Under;  // which Extras this gun mounts
-    public bool Laser;                     // this gun ships with the laser on it
+    public bool RedDot, Scope, Muzzle, Under;  // which parts this gun mounts
+    public bool Laser;                     // and whether it takes the laser
 
     /// <summary>
     /// A MagExt of 0, or any value not above Mag, means the gun has no extended magazine.

@@ -23,7 +23,7 @@ internal static class Rack
 
     internal sealed class Box
     {
-        public S2_AR.WoodKit.Placement.Placed P;
+        public S2_AR.WoodKit.Placement.Placed Placed;
         public RackSlots Owner;
         public IItemSlotOwner Iface;
         public Il2CppSystem.Collections.Generic.List<ItemSlot> Slots;
@@ -38,7 +38,7 @@ internal static class Rack
 
     private static Box Of(S2_AR.WoodKit.Placement.Placed p)
     {
-        foreach (var b in Boxes) if (b.P == p) return b;
+        foreach (var b in Boxes) if (b.Placed == p) return b;
         return null;
     }
 
@@ -46,7 +46,7 @@ internal static class Rack
     {
         // Only placements of spec "ar_rack" get storage.
         if (p?.Spec?.Id != "ar_rack") return;
-        var box = new Box { P = p };
+        var box = new Box { Placed = p };
         box.Owner = new RackSlots();
         // This wraps the same native object, so the game sees RackSlots as the slot owner.
         box.Iface = new IItemSlotOwner(box.Owner.Pointer);
@@ -100,8 +100,8 @@ internal static class Rack
         try
         {
             // The whole contents are re-serialized on every change.
-            b.P.Text = new ItemSet(b.Slots).GetJSON();
-            Placement.UpdateRecord(b.P);
+            b.Placed.Text = new ItemSet(b.Slots).GetJSON();
+            Placement.UpdateRecord(b.Placed);
         }
         catch (Exception e) { Kit.Log?.Warning("Couldn't write a gun rack's contents: " + e.Message); }
     }
@@ -142,8 +142,8 @@ internal static class Rack
         hint = null;
         if (b == null) return false;
         // The pick-up hint appears only when empty, matching CanPickUp.
-        string quick = Used(b) == 0 ? "    [Hold Right Click] Pick up" : "";
-        hint = $"[{FortifyApi.UseKey}] Open gun rack ({Used(b)}/{Size})    [R] Workbench{quick}";
+        string pickUp = Used(b) == 0 ? "    [Hold Right Click] Pick up" : "";
+        hint = $"[{FortifyApi.UseKey}] Open gun rack ({Used(b)}/{Size})    [R] Workbench{pickUp}";
         if (FortifyApi.KeyDown(FortifyApi.UseKey)) Open(b);
         else if (FortifyApi.KeyDown(KeyCode.R)) ArsenalScreen.ShowWorkbench();
         return true;
@@ -177,7 +177,7 @@ internal static class Rack
             try { open = Singleton<StorageMenu>.Instance != null && Singleton<StorageMenu>.Instance.IsOpen; } catch { }
             // However the menu was closed, or if the rack object is gone, Close stores the
             // contents.
-            if (!open || _open.P.Go == null) Close();
+            if (!open || _open.Placed.Go == null) Close();
             else if (Time.unscaledTime > _nextLabel)
             {
                 // The subtitle and models refresh at most four times a second while the rack is
@@ -203,7 +203,7 @@ internal static class Rack
     {
         // The version is set first so a rack without a GameObject isn't retried every frame.
         b.ShownVersion = Loadouts.Version;
-        if (b.P.Go == null) return;
+        if (b.Placed.Go == null) return;
         for (int i = 0; i < Size; i++)
         {
             ItemInstance inst = i < b.Slots.Count ? b.Slots[i]?.ItemInstance : null;
@@ -219,7 +219,7 @@ internal static class Rack
             if (gun == null) continue;
             if (b.Shown[i] == null)
             {
-                var spot = ArsModels.Find(b.P.Go.transform, "Slot" + i);
+                var spot = ArsModels.Find(b.Placed.Go.transform, "Slot" + i);
                 // If a slot has no "Slot{i}" anchor, that slot is skipped until the next redraw.
                 if (spot == null) continue;
                 var go = UnityEngine.Object.Instantiate(ArsModels.Gun(gun), spot, false);
@@ -256,8 +256,8 @@ internal static class Rack
         var pl = Player.Local;
         foreach (var b in Boxes)
         {
-            if (b.P.Go == null || pl == null) continue;
-            float d = (b.P.Go.transform.position - pl.transform.position).sqrMagnitude;
+            if (b.Placed.Go == null || pl == null) continue;
+            float d = (b.Placed.Go.transform.position - pl.transform.position).sqrMagnitude;
             if (d < bd) { bd = d; best = b; }
         }
         if (best == null) return;
