@@ -1,5 +1,5 @@
 // Arsenal's gun rack, the gun in your hand, aiming down the sights, suppressors, guns in avatars' hands, guest
-// loadouts and leaving the game (issue 8), and a placed item kept through a reload (issue 4); slots 40-49.
+// loadouts and leaving the game, and a placed item kept through a reload; slots 40-49.
 using System.IO;
 using System.Linq;
 using System.Text.Json;

@@ -1,5 +1,5 @@
 // Arsenal's guns, their icons, Stan's display, the shop screen, the workshop, paint, loadouts in the save,
-// ArsenalApi and the dev keys (issue 7); slots 30-39.
+// ArsenalApi and the dev keys; slots 30-39.
 extern alias Arsenal;
 using System;
 using System.Globalization;

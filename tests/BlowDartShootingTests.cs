@@ -1,4 +1,4 @@
-// Issue 6: the Blow Dart held, loaded, aimed and shot, its darts in flight and the trips they start, each
+// The Blow Dart held, loaded, aimed and shot, its darts in flight and the trips they start, each
 // typed into the stand-in game as a player does. Slots 20-29.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Issue 5: the Blow Dart's crate at Stan's, the shop, the attachments page, preferences, dev keys, the
+// The Blow Dart's crate at Stan's, the shop, the attachments page, preferences, dev keys, the
 // optional packs and leaving the game, each typed into the stand-in game as a player does. Slots 10-19.
 using System;
 using System.IO;

@@ -108,9 +108,9 @@ namespace UnityEngine
             g.transform.SetLocal(st.localPosition, st.localRotation, st.localScale);
             foreach (var c in src.Components.Where(c => c is not Transform))
             {
-                var k = c.Clone();
-                ((Component)k).Owner = g;
-                g.Components.Add((Component)k);
+                var k = (Component)c.Clone();
+                k.Owner = g;
+                g.Components.Add(k);
                 map[c] = k;
             }
             for (int i = 0; i < st.childCount; i++) CloneTree(st.GetChild(i).gameObject, map).transform.SetParent(g.transform, false);

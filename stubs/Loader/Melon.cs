@@ -57,15 +57,15 @@ namespace MelonLoader
         internal static string FilePath => Path.Combine(Utils.MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
 
         /// <summary>The saved texts, read from the file on first use.</summary>
-        internal static Dictionary<string, Dictionary<string, string>> File
+        internal static Dictionary<string, Dictionary<string, string>> FileTexts
         {
             get
             {
                 if (Saved != null) return Saved;
                 Saved = new Dictionary<string, Dictionary<string, string>>();
                 Dictionary<string, string> cur = null;
-                if (System.IO.File.Exists(FilePath))
-                    foreach (string raw in System.IO.File.ReadAllLines(FilePath))
+                if (File.Exists(FilePath))
+                    foreach (string raw in File.ReadAllLines(FilePath))
                     {
                         string line = raw.Trim();
                         int eq = line.IndexOf('=');
@@ -82,7 +82,7 @@ namespace MelonLoader
 
         /// <summary>A category's saved texts, made empty when it has none.</summary>
         internal static Dictionary<string, string> Texts(string id)
-            => File.TryGetValue(id, out var t) ? t : File[id] = new Dictionary<string, string>();
+            => FileTexts.TryGetValue(id, out var t) ? t : FileTexts[id] = new Dictionary<string, string>();
 
         public static MelonPreferences_Category GetCategory(string identifier)
             => Categories.FirstOrDefault(c => c.Identifier == identifier);
@@ -103,14 +103,14 @@ namespace MelonLoader
                 foreach (var e in c.Entries) texts[e.Identifier] = e.Text;
             }
             var sb = new System.Text.StringBuilder();
-            foreach (var (id, texts) in File)
+            foreach (var (id, texts) in FileTexts)
             {
                 sb.Append('[').Append(id).Append("]\n");
                 foreach (var (k, v) in texts) sb.Append(k).Append(" = ").Append(v).Append('\n');
                 sb.Append('\n');
             }
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            System.IO.File.WriteAllText(FilePath, sb.ToString());
+            File.WriteAllText(FilePath, sb.ToString());
         }
     }
 
@@ -126,7 +126,7 @@ namespace MelonLoader
         {
             if (Entries.FirstOrDefault(x => x.Identifier == identifier) is MelonPreferences_Entry<T> old) return old;
             var e = new MelonPreferences_Entry<T> { Identifier = identifier, Value = default_value };
-            if (MelonPreferences.File.TryGetValue(Identifier, out var texts) && texts.TryGetValue(identifier, out var text))
+            if (MelonPreferences.FileTexts.TryGetValue(Identifier, out var texts) && texts.TryGetValue(identifier, out var text))
                 e.Text = text;
             Entries.Add(e);
             return e;

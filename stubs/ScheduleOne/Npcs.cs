@@ -85,12 +85,12 @@ namespace Il2CppScheduleOne.NPCs
             foreach (var c in Movement.SpeedController.Controls) bits.Add($"speed control {c.Key}={c.Value.Speed:0.00}@{c.Value.Priority}");
             if (Products.Count > 0) bits.Add("effects " + string.Join(",", Products));
             foreach (var k in Avatar.Effects.SkinColorSmoother.Overrides.Keys) bits.Add("skin " + k);
-            foreach (var k in Avatar.Effects.Weight.Keys) bits.Add("weight " + k);
+            foreach (var k in Avatar.Effects.WeightOverrides.Keys) bits.Add("weight " + k);
             if (Awareness.VisionCone.RangeMultiplier != 1f) bits.Add($"vision {Awareness.VisionCone.RangeMultiplier:0.00}");
             foreach (var b in Behaviours())
             {
                 if (b.Active) bits.Add("active " + b.Name);
-                if (b.Disabled > 0) bits.Add($"disabled {b.Name} x{b.Disabled}");
+                if (b.Disables > 0) bits.Add($"disabled {b.Name} x{b.Disables}");
             }
             foreach (var h in Heard) bits.Add($"heard {h.Key} x{h.Value}");
             return bits.Count == 0 ? s : s + "; " + string.Join("; ", bits);
@@ -180,7 +180,7 @@ namespace Il2CppScheduleOne.NPCs
     public class BehaviourState
     {
         internal readonly string Name;
-        internal int Disabled;
+        internal int Disables;
         public bool Enabled { get; private set; }
         public bool Active { get; private set; }
 
@@ -189,7 +189,7 @@ namespace Il2CppScheduleOne.NPCs
 
         public void Disable()
         {
-            if (Enabled || Active) Disabled++;
+            if (Enabled || Active) Disables++;
             Enabled = Active = false;
         }
     }
@@ -279,10 +279,10 @@ namespace Il2CppScheduleOne.AvatarFramework
     public class AvatarEffects
     {
         public SkinColorSmoother SkinColorSmoother { get; } = new();
-        internal readonly Dictionary<string, (float Weight, int Priority)> Weight = new();
+        internal readonly Dictionary<string, (float Weight, int Priority)> WeightOverrides = new();
 
-        public void AddAdditionalWeightOverride(float weight, int priority, string key, bool flag) => Weight[key] = (weight, priority);
-        public void RemoveAdditionalWeightOverride(string key, bool flag) => Weight.Remove(key);
+        public void AddAdditionalWeightOverride(float weight, int priority, string key, bool flag) => WeightOverrides[key] = (weight, priority);
+        public void RemoveAdditionalWeightOverride(string key, bool flag) => WeightOverrides.Remove(key);
     }
 
     /// <summary>Keyed skin colour overrides.</summary>

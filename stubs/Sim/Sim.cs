@@ -1,6 +1,6 @@
 // Stand-in for the mod loader and the game's main loop: loads the parts (EldeLio.*.dll) by their MelonInfo,
 // runs the frames (game update, mods' OnUpdate, OnLateUpdate, OnGUI) and carries out the typed commands.
-// Written from the callers (the parts and ../shared/DESIGN.md), not from any loader's source.
+// Written from the callers (the parts), not from any loader's source.
 namespace StandIn;
 
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the game itself: its items, the scene of a loaded save, saving, loading and leaving, and the
-// game's own work each frame. Written from the callers and ../shared/DESIGN.md, not the game.
+// game's own work each frame. Written from the callers, not the game.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -131,7 +131,7 @@ namespace StandIn
             g.name = name;
             g.transform.SetParent(parent, false);
             var mesh = g.GetComponent<MeshFilter>().sharedMesh;
-            mesh.vertices = ((Vector3[])mesh.vertices).Select(v => Vector3.Scale(v, size)).ToArray();
+            mesh.vertices = mesh.vertices.Select(v => Vector3.Scale(v, size)).ToArray();
             return g;
         }
 
@@ -407,7 +407,7 @@ namespace StandIn
         /// <summary>Moves what hotbar slot `hotbar` holds into storage slot `slot` (both from 1), as far as it fits.</summary>
         public static string StoragePut(int hotbar, int slot)
         {
-            if (!Moving(hotbar, slot, out var owner, out var from, out var to)) return "No storage open, or no such slot.";
+            if (!TryGetMoveSlots(hotbar, slot, out var owner, out var from, out var to)) return "No storage open, or no such slot.";
             var item = from.ItemInstance;
             var n = item == null ? 0 : Math.Min(from.Quantity, to.Room(item));
             if (n <= 0) return item == null ? "That hotbar slot is empty." : "It doesn't fit there.";
@@ -420,7 +420,7 @@ namespace StandIn
         /// <summary>Moves what storage slot `slot` holds into hotbar slot `hotbar` (both from 1), as far as it fits.</summary>
         public static string StorageTake(int slot, int hotbar)
         {
-            if (!Moving(hotbar, slot, out var owner, out var to, out var from)) return "No storage open, or no such slot.";
+            if (!TryGetMoveSlots(hotbar, slot, out var owner, out var to, out var from)) return "No storage open, or no such slot.";
             var item = from.ItemInstance;
             var n = item == null ? 0 : to.Put(item, from.Quantity);
             if (n <= 0) return item == null ? "That storage slot is empty." : "It doesn't fit there.";
@@ -429,7 +429,7 @@ namespace StandIn
             return $"Took {n} x {item.Name} into hotbar slot {hotbar}.";
         }
 
-        private static bool Moving(int hotbar, int slot, out IItemSlotOwner owner, out ItemSlot pocket, out ItemSlot stored)
+        private static bool TryGetMoveSlots(int hotbar, int slot, out IItemSlotOwner owner, out ItemSlot pocket, out ItemSlot stored)
         {
             owner = MenuOpen ? Singleton<StorageMenu>.Instance.OpenedOwner : null;
             var slots = owner?.ItemSlots;
